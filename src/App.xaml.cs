@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Orchestratus;
+
+public partial class App : Application
+{
+}
