@@ -17,12 +17,10 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using MessageBox = System.Windows.MessageBox;
 using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
 using Orchestratus.Core;
-using Orchestratus.Core.Connection;
 using Orchestratus.Core.Diff;
 using Orchestratus.Core.Loading;
 using Orchestratus.Core.Sessions;
 using Orchestratus.Core.Settings;
-using Orchestratus.Core.Tool;
 
 namespace Orchestratus.Views;
 
@@ -64,6 +62,8 @@ public partial class SessionListPanel : UserControl
 	private readonly DispatcherTimer _listScroll;
 	private double _listTarget;
 	private const double LeftEdgeZone = 12.0;
+	// Сколько сессий запрашивать у моста за один опрос.
+	private const int SessionLimit = 200;
 	private IReadOnlyList<SessionInfo> _sessions = Array.Empty<SessionInfo>();
 	private IReadOnlyList<SessionInfo> _localSessions = Array.Empty<SessionInfo>();
 	private IReadOnlyList<SessionInfo> _remoteRows = Array.Empty<SessionInfo>();
@@ -423,11 +423,11 @@ public partial class SessionListPanel : UserControl
 		BusyChanged?.Invoke(this, true);
 		try
 		{
-			_localSessions = await Loads.LoadSessionsAsync();
+			_localSessions = await Loads.LoadSessionsAsync(SessionLimit);
 			_remoteRows = Array.Empty<SessionInfo>();
 			if (_remote != null)
 			{
-				try { _remoteRows = await _remote.GetSessionsAsync(); }
+				try { _remoteRows = await _remote.GetSessionsAsync(SessionLimit); }
 				catch (Exception ex) { MarkRemoteLost(ex.Message); }
 			}
 			// Local rows come first, then remote ones. With no remote rows this is the local list
@@ -440,7 +440,7 @@ public partial class SessionListPanel : UserControl
 			// Пока имя открыто на строке, список не пересобирается.
 			bool editing = _items.Any(item => item.IsEditing);
 			_restoringSelection = true;
-			try { SessionListUpdater.Apply(_items, VisibleSessions(), refreshGuard: !editing, CurrentLayout()); }
+			try { SessionListUpdater.Apply(_items, VisibleSessions(), reorder: !editing, CurrentLayout()); }
 			finally { _restoringSelection = false; }
 			RefreshRemoteMarks();
 			foreach (var row in _items) row.RefreshTime();
@@ -512,7 +512,7 @@ public partial class SessionListPanel : UserControl
 		RememberGroupNames(_sessions);
 		bool editing = _items.Any(item => item.IsEditing);
 		_restoringSelection = true;
-		try { SessionListUpdater.Apply(_items, VisibleSessions(), refreshGuard: !editing, CurrentLayout()); }
+		try { SessionListUpdater.Apply(_items, VisibleSessions(), reorder: !editing, CurrentLayout()); }
 		finally { _restoringSelection = false; }
 		RefreshRemoteMarks();
 		foreach (var row in _items) row.RefreshTime();
@@ -1136,7 +1136,7 @@ public partial class SessionListPanel : UserControl
 		// The selection is captured as ids before Apply, because Apply can replace item instances.
 		var selected = preserveSelection ? SelectedSessionIds() : new HashSet<string>(StringComparer.Ordinal);
 		bool editing = _items.Any(item => item.IsEditing);
-		SessionListUpdater.Apply(_items, VisibleSessions(), refreshGuard: !editing, CurrentLayout());
+		SessionListUpdater.Apply(_items, VisibleSessions(), reorder: !editing, CurrentLayout());
 		RefreshRemoteMarks();
 		foreach (var row in _items) row.RefreshTime();
 		if (preserveSelection) RestoreSelection(selected);

@@ -4,7 +4,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Orchestratus.Core.Diff;
 using Orchestratus.Core.Stream;
-using Orchestratus.Core.Tooltips;
 using Orchestratus.Core.Settings;
 
 namespace Orchestratus.Views;

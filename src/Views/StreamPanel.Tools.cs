@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Orchestratus.Core.Settings;
-using Orchestratus.Core.Tooltips;
 
 namespace Orchestratus.Views;
 

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ICSharpCode.AvalonEdit.Document;
 using Orchestratus.Core.Settings;
 using Orchestratus.Core.Sessions;
 using Orchestratus.Core.Stream;

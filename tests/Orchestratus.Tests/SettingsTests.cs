@@ -86,3 +86,133 @@ public class SettingsTests
         Assert.True(new DiffWindowStore().Load());
     });
 }
+
+public class NewStoresTests
+{
+    static void WithFile(string variable, Action<string> body)
+    {
+        var file = TestSetup.TempFile("store.json");
+        Environment.SetEnvironmentVariable(variable, file);
+        try { body(file); }
+        finally { Environment.SetEnvironmentVariable(variable, null); }
+    }
+
+    static void Broken(string file)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        File.WriteAllText(file, "{ not json");
+    }
+
+    [Fact]
+    public void PinStore_keeps_pins_per_session() => WithFile("ORCHESTRATUS_PINS_FILE", file =>
+    {
+        new PinStore().Set("s1", [new StreamPin { Key = "k", Start = 2, Length = 3, Text = "abc" }]);
+        var pin = Assert.Single(new PinStore().Get("s1"));
+        Assert.True(pin.HasText);
+        Assert.Empty(new PinStore().Get("s2"));
+        new PinStore().Set("s1", []);
+        Assert.Empty(new PinStore().Get("s1"));
+        Broken(file);
+        Assert.Empty(new PinStore().Get("s1"));
+    });
+
+    [Fact]
+    public void ModeStore_defaults_to_act_and_moves_bare_ids_to_full_keys() => WithFile("ORCHESTRATUS_MODES_FILE", file =>
+    {
+        Assert.Equal("act", new ModeStore().Get(null));
+        new ModeStore().Set("abc", "plan");
+        SessionKeys.SetServer("srv");
+        try
+        {
+            Assert.Equal("plan", new ModeStore().Get("abc"));
+            Assert.Contains("srv/abc", File.ReadAllText(file));
+            Assert.Equal("plan", new ModeStore().Get("srv/abc"));
+            new ModeStore().Set("abc", "other");
+            Assert.Equal("act", new ModeStore().Get("abc"));
+        }
+        finally
+        {
+            SessionKeys.SetServer("");
+        }
+        Broken(file);
+        Assert.Equal("act", new ModeStore().Get("abc"));
+    });
+
+    [Fact]
+    public void SendModeStore_defaults_to_steer_and_sends_lower_case_names() => WithFile("ORCHESTRATUS_SEND_FILE", file =>
+    {
+        Assert.Equal(SendMode.Steer, SendModeStore.Load());
+        Assert.True(SendModeStore.Save(SendMode.Queue));
+        Assert.Equal(SendMode.Queue, SendModeStore.Load());
+        Assert.Equal(["queue", "steer", "abort"], new[] { SendMode.Queue, SendMode.Steer, SendMode.Abort }.Select(SendModeStore.WireValue));
+        Broken(file);
+        Assert.Equal(SendMode.Steer, SendModeStore.Load());
+    });
+
+    [Fact]
+    public void RemoteStore_keeps_the_link_and_normalizes_the_address() => WithFile("ORCHESTRATUS_REMOTE_FILE", _ =>
+    {
+        Assert.Equal(("", "", ""), RemoteStore.Load());
+        Assert.True(RemoteStore.Save(" 10.0.0.2:5000 ", "10.0.0.3", "tok"));
+        Assert.Equal(("10.0.0.2:5000", "10.0.0.3", "tok"), RemoteStore.Load());
+        Assert.Equal("http://10.0.0.2:5000/", RemoteStore.Normalize("10.0.0.2:5000"));
+        Assert.Equal("https://host:8443/", RemoteStore.Normalize("https://host:8443/api"));
+        Assert.Throws<InvalidOperationException>(() => RemoteStore.Normalize("http://"));
+    });
+
+    [Fact]
+    public void SelectionStore_and_LinkStore_remember_their_value()
+    {
+        WithFile("ORCHESTRATUS_SELECTION_FILE", _ =>
+        {
+            Assert.Null(SelectionStore.Load());
+            SelectionStore.Save("s7");
+            Assert.Equal("s7", SelectionStore.Load());
+        });
+        WithFile("ORCHESTRATUS_LINK_FILE", file =>
+        {
+            Assert.False(LinkStore.ClientWasConnected);
+            LinkStore.SetClient(true);
+            Assert.True(LinkStore.ClientWasConnected);
+            Broken(file);
+            Assert.False(LinkStore.ClientWasConnected);
+        });
+    }
+
+    [Fact]
+    public void LayoutStore_turns_legacy_sizes_into_shares() => WithFile("ORCHESTRATUS_LAYOUT_FILE", file =>
+    {
+        LayoutStore.Save(new LayoutData { Tall = true, WideShare = 0.3, ShowArchived = true });
+        var layout = LayoutStore.Load();
+        Assert.Equal((true, 0.3, LayoutData.DefaultTallShare, true), (layout.Tall, layout.WideShare, layout.TallShare, layout.ShowArchived));
+
+        File.WriteAllText(file, """{ "wideStream": 300, "wideEditor": 100, "tallShare": 0.25 }""");
+        layout = LayoutStore.Load();
+        Assert.Equal((0.75, 0.25), (layout.WideShare, layout.TallShare));
+
+        Broken(file);
+        Assert.Equal(LayoutData.DefaultWideShare, LayoutStore.Load().WideShare);
+    });
+
+    [Fact]
+    public void ThemeStore_round_trips_each_setting() => WithFile("ORCHESTRATUS_THEME_FILE", _ =>
+    {
+        foreach (var mode in new[] { ThemeSetting.Dark, ThemeSetting.System, ThemeSetting.Light })
+        {
+            ThemeStore.Save(mode);
+            Assert.Equal(mode, ThemeStore.Load());
+        }
+    });
+
+    [Fact]
+    public void WikiLink_finds_only_markdown_files_on_disk()
+    {
+        var page = TestSetup.TempFile("page.md");
+        Directory.CreateDirectory(Path.GetDirectoryName(page)!);
+        File.WriteAllText(page, "# page");
+        Assert.NotNull(Orchestratus.Core.WikiLink.For(page));
+        Assert.Null(Orchestratus.Core.WikiLink.For(page + ".txt"));
+        Assert.Null(Orchestratus.Core.WikiLink.For(Path.ChangeExtension(page, ".other.md")));
+        Assert.False(Orchestratus.Core.WikiLink.Open(page + ".txt"));
+    }
+}

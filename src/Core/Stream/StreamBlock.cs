@@ -1,5 +1,4 @@
 using System.Linq;
-using Orchestratus.Core.Runs;
 using Orchestratus.Core.Settings;
 
 namespace Orchestratus.Core.Stream;
