@@ -205,6 +205,12 @@ public partial class StreamPanel
         if (tab != null) ActivateFileTab(tab);
     }
 
+    // A middle click on a tab closes it.
+    private void FileTab_PreviewMouseUp(object sender, MouseButtonEventArgs e)
+    {
+        if (e.ChangedButton == MouseButton.Middle) FileTabClose_Click(sender, e);
+    }
+
     private void FileTabClose_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement b || b.DataContext is not FileTabItem item) return;

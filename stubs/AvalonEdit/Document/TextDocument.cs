@@ -57,6 +57,19 @@ public sealed class TextDocument
         return lines[number - 1];
     }
 
+    /// <summary>The line that holds the offset; an offset on a line break belongs to the line it ends.</summary>
+    public DocumentLine GetLineByOffset(int offset)
+    {
+        var lines = Lines();
+        int low = 0, high = lines.Count - 1;
+        while (low < high)
+        {
+            int middle = (low + high + 1) / 2;
+            if (lines[middle].Offset <= offset) low = middle; else high = middle - 1;
+        }
+        return lines[low];
+    }
+
     public string GetText(ISegment segment) => _text.Substring(segment.Offset, segment.Length);
 
     // "\r\n", "\n" and "\r" each end a line; an empty document, or one ending in a break, has an
