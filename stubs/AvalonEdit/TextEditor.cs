@@ -54,7 +54,9 @@ public class TextEditor : TextBox
     internal void Repaint()
     {
         // With transformers the layer draws all the text, so the box's own glyphs are hidden and
-        // only its caret and selection remain.
+        // only its caret and selection remain. The text's brush is taken once the editor is in a
+        // window and its resources have resolved.
+        if (!IsLoaded) return;
         bool colored = TextArea.TextView.LineTransformers.Count > 0;
         if (colored && _ink == null)
         {
