@@ -31,7 +31,9 @@ public partial class EditorPanel : UserControl
     private string _sentAwayText = "";
     private readonly DispatcherTimer _timer;
     private readonly Core.Settings.CaretStore _carets = new();
-    private string? _sessionId;
+    // Starts apart from null, so the constructor's ShowSession(null) runs and the editor stays
+    // disabled until a session is shown.
+    private string? _sessionId = "";
     private bool _loadingText;
     /// <summary>
     /// Last text known to be on the server for _sentSession: the baseline for Save and for
