@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Orchestratus.Core.Loading;
 using Orchestratus.Core.Sessions;
 using Orchestratus.Core.Settings;
@@ -29,6 +30,11 @@ public partial class MainWindow : Window
     private int _busy;
     // The panel that fills the window, or null.
     private FrameworkElement? _screen;
+    // The panel the keys act on, and which of the stream and the editor was active last.
+    private FrameworkElement? _active;
+    private FrameworkElement? _lastWork;
+    private readonly Dictionary<FrameworkElement, double> _zoom = new();
+    private readonly HashSet<string> _approvals = new(StringComparer.Ordinal);
 
     public MainWindow()
     {
@@ -45,7 +51,10 @@ public partial class MainWindow : Window
         List.SelectionClicked += (_, _) => { List.SetSelecting(false); Stream.FocusStream(); };
         List.SessionCreated += (_, id) => { ShowSession(id); Editor.FocusEditor(); };
         List.SessionsRefreshed += (_, _) => RefreshMarks();
-        List.ConnectionChanged += (_, _) => FollowRemote();
+        List.ConnectionChanged += (_, _) => { FollowRemote(); UpdateConnectButton(); };
+        List.PanelTouched += (_, _) => SetActive(List);
+        List.EditCommitted += (_, _) => List.FocusList();
+        List.EditCancelled += (_, _) => List.FocusList();
         List.BusyChanged += (_, busy) => SetBusy(busy);
 
         Stream.Loads = List.Loads;
@@ -79,6 +88,8 @@ public partial class MainWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        UpdateConnectButton();
+        SetActive(Stream);
         _localFeed = Feed(List.Bridge, remote: false);
         _scheduler.Start();
         // Auto-connect skips a machine that already serves inbound clients, so count them first.
@@ -97,6 +108,7 @@ public partial class MainWindow : Window
         feed.Grown += (id, chunks) => OnUi(() => Stream.ApplyGrown(id, chunks));
         feed.Draft += (id, text) => OnUi(() => Editor.ApplyDraftFromServer(id, text));
         feed.Open += (id, path) => OnUi(() => Stream.OpenFileFrom(id, path));
+        feed.Approval += (id, approval, tool, text) => OnUi(() => ShowApproval(id, approval, tool, text));
         if (remote) feed.Bye += reason => OnUi(() => List.ShowServerClosed(reason));
         feed.Start();
         return feed;
@@ -114,6 +126,176 @@ public partial class MainWindow : Window
         if (_remoteFeedBridge == null) return;
         _remoteFeed = Feed(_remoteFeedBridge, remote: true);
         if (_remoteFeedBridge.RulesProblem.Length > 0) List.ShowStatusText(_remoteFeedBridge.RulesProblem, error: true);
+    }
+
+    // A pending approval is sent again on each selection; one window stands for it.
+    private void ShowApproval(string sessionId, string id, string tool, string text)
+    {
+        if (!_approvals.Add(id)) return;
+        var window = new ApprovalWindow(tool, text, answer => List.AnswerApprovalAsync(sessionId, id, answer)) { Owner = this };
+        window.Closed += (_, _) => _approvals.Remove(id);
+        SoundStore.PlayApprovalCurrent();
+        window.Show();
+    }
+
+    // ---- the bar ----
+
+    private void UpdateConnectButton()
+    {
+        ConnectButton.Content = List.ConnectionState switch
+        {
+            SessionListPanel.LinkState.Busy => "Подключаюсь…",
+            SessionListPanel.LinkState.Ok => "Отключиться от " + List.RemoteAddress,
+            SessionListPanel.LinkState.Lost => "Связь потеряна: подключиться",
+            SessionListPanel.LinkState.Error => "Не подключились: ещё раз",
+            _ when List.InboundClients > 0 => $"Клиентов: {List.InboundClients} — отключить",
+            _ when List.InboundLost => "Клиент отключился: подключиться",
+            _ => "Подключиться ко второй машине",
+        };
+        RemoteServerButton.Visibility = List.IsRemoteConnected ? Visibility.Visible : Visibility.Collapsed;
+    }
+
+    private async void Connect_Click(object sender, RoutedEventArgs e) => await List.ToggleConnectionAsync();
+
+    private void Server_Click(object sender, RoutedEventArgs e) => new ServerWindow(List.Bridge) { Owner = this }.Show();
+
+    private void RemoteServer_Click(object sender, RoutedEventArgs e)
+    {
+        if (List.Remote is { } remote) new ServerWindow(remote) { Owner = this }.Show();
+    }
+
+    private void Hotkeys_Click(object sender, RoutedEventArgs e) => new HotkeysWindow { Owner = this }.Show();
+
+    // ---- the active panel ----
+
+    private void SetActive(FrameworkElement panel)
+    {
+        _active = panel;
+        if (panel != List) _lastWork = panel;
+        Stream.SetFrame(panel == Stream ? PanelFrame.Active : _lastWork == Stream ? PanelFrame.Last : PanelFrame.Idle);
+        Editor.SetFrame(panel == Editor ? PanelFrame.Active : _lastWork == Editor ? PanelFrame.Last : PanelFrame.Idle);
+        List.SetActiveFrame(panel == List);
+    }
+
+    private FrameworkElement? PanelOf(DependencyObject? element)
+    {
+        if (element is not Visual visual) return null;
+        foreach (var panel in new FrameworkElement[] { List, Stream, Editor })
+            if (panel == visual || panel.IsAncestorOf(visual)) return panel;
+        return null;
+    }
+
+    private void Window_PreviewGotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
+    {
+        if (PanelOf(e.NewFocus as DependencyObject) is { } panel) SetActive(panel);
+    }
+
+    // A press outside an open name edit commits it.
+    private void Window_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (List.IsEditingName) List.CommitActiveEdit(e.OriginalSource as DependencyObject);
+    }
+
+    // ---- keys and zoom ----
+
+    private void Window_PreviewMouseWheel(object sender, MouseWheelEventArgs e)
+    {
+        if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Control)) return;
+        if (new FrameworkElement[] { List, Stream, Editor }.FirstOrDefault(panel => panel.IsMouseOver) is not { } under) return;
+        e.Handled = true;
+        Zoom(under, e.Delta > 0 ? 1 : -1);
+    }
+
+    // Each step is a tenth of the base size, from 0.6 to 2.5 of it.
+    private void Zoom(FrameworkElement panel, int step)
+    {
+        var factor = Math.Clamp(Math.Round(_zoom.GetValueOrDefault(panel, 1.0) + step * 0.1, 1), 0.6, 2.5);
+        _zoom[panel] = factor;
+        switch (panel)
+        {
+            case SessionListPanel list: list.ReapplyFont(factor); break;
+            case StreamPanel stream: stream.ReapplyFont(factor); break;
+            case EditorPanel editor: editor.ReapplyFont(factor); break;
+        }
+    }
+
+    private async void Window_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        var key = e.Key == Key.System ? e.SystemKey : e.Key;
+        var ctrl = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
+        var shift = Keyboard.Modifiers.HasFlag(ModifierKeys.Shift);
+        var handled = true;
+        switch (key)
+        {
+            case Key.Tab when ctrl:
+                List.SelectSessionStep(shift ? -1 : 1);
+                break;
+            case Key.PageDown when ctrl:
+                List.SelectSessionStep(1);
+                break;
+            case Key.PageUp when ctrl:
+                List.SelectSessionStep(-1);
+                break;
+            case Key.Tab when Keyboard.Modifiers == ModifierKeys.None && !List.IsEditingName:
+                if (_active == Editor) Stream.FocusStream();
+                else Editor.FocusEditor();
+                break;
+            case >= Key.D0 and <= Key.D9 when ctrl:
+                Stream.ShowTab(key - Key.D0);
+                break;
+            case Key.F when ctrl:
+                if (_active == Editor) Editor.OpenSearch();
+                else if (!Stream.OpenFileSearch()) Stream.OpenSearch();
+                break;
+            case Key.OemPlus or Key.Add when ctrl:
+            case Key.OemMinus or Key.Subtract when ctrl:
+                foreach (var panel in new FrameworkElement[] { List, Stream, Editor })
+                    Zoom(panel, key is Key.OemPlus or Key.Add ? 1 : -1);
+                break;
+            case Key.P when ctrl:
+                // Marked before the await: routing goes on as soon as the handler yields.
+                e.Handled = true;
+                new SettingsWindow(List.IsRemoteConnected) { Owner = this }.ShowDialog();
+                await List.ApplyRemoteSettingsAsync();
+                break;
+            case Key.U when ctrl:
+                e.Handled = true;
+                await List.ToggleUnreadAsync();
+                break;
+            case Key.F11:
+                ToggleScreen(_screen ?? (_active == Editor ? Editor : Stream));
+                break;
+            case Key.F1:
+                new HotkeysWindow { Owner = this }.Show();
+                break;
+            case Key.Escape when !List.IsEditingName && !(Keyboard.FocusedElement is TextBox box && List.IsAncestorOf(box)):
+                if (_screen != null) ToggleScreen(_screen);
+                else if (Stream.IsSearchOpen || Stream.IsFileSearchOpen) Stream.CloseSearch();
+                else if (Editor.IsSearchOpen) Editor.CloseSearch();
+                else if (Stream.IsDeleteMode) Stream.EndDeleteMode();
+                else if (_sessionId != null)
+                {
+                    List.LeaveSession();
+                    List.SetSelecting(true);
+                    List.FocusList();
+                }
+                else handled = false;
+                break;
+            case Key.Up or Key.Down when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None:
+                List.CursorStep(key == Key.Up ? -1 : 1);
+                break;
+            case Key.Enter when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None:
+                List.CommitCursor();
+                break;
+            case Key.V when ctrl && _active == Stream && Clipboard.ContainsText():
+                Editor.InsertText(Clipboard.GetText());
+                Editor.FocusEditor();
+                break;
+            default:
+                handled = false;
+                break;
+        }
+        if (handled) e.Handled = true;
     }
 
     // ---- the open session ----

@@ -933,6 +933,9 @@ public partial class EditorPanel : UserControl
 
     private double _searchShift;
 
+    /// <summary>Esc окна: закрыть поиск и вернуть фокус в текст.</summary>
+    public void CloseSearch() => CloseSearch(true);
+
     private void CloseSearch(bool focusEditor)
     {
         if (SearchBar.Visibility != Visibility.Visible)

@@ -95,6 +95,13 @@ public partial class StreamPanel : UserControl
     private void SearchPrev_Click(object sender, RoutedEventArgs e) => Search(forward: false, restart: false);
 
     // Закрытие полосы: совпадения сбрасываются, метки снимаются; фокус по желанию отдается потоку
+    /// <summary>Esc окна: закрыть поиск по потоку и по файлам вкладок.</summary>
+    public void CloseSearch()
+    {
+        ForgetFileSearch();
+        if (IsSearchOpen) CloseSearch(true);
+    }
+
     private void CloseSearch(bool focusStream)
     {
         // The gap is captured before the bar collapses, for the same reason as when opening.
