@@ -35,6 +35,7 @@ public partial class MainWindow : Window
     private FrameworkElement? _lastWork;
     private readonly Dictionary<FrameworkElement, double> _zoom = new();
     private readonly HashSet<string> _approvals = new(StringComparer.Ordinal);
+    private readonly List<DiffWindow> _diffs = new();
 
     public MainWindow()
     {
@@ -72,6 +73,8 @@ public partial class MainWindow : Window
         Stream.TransferRequested += (_, toLocal) => _ = TransferAsync(toLocal);
         Stream.ScreenRequested += (_, _) => ToggleScreen(Stream);
         Stream.BusyChanged += (_, busy) => SetBusy(busy);
+        Stream.DiffRequested += (_, request) => ShowDiff(request);
+        Stream.AraxisRequested += (_, request) => _ = AraxisAsync(request);
 
         Editor.DraftReader = id => List.BridgeFor(id).GetDraftAsync(id);
         Editor.DraftWriter = (id, text) => List.BridgeFor(id).SaveDraftAsync(id, text);
@@ -136,6 +139,26 @@ public partial class MainWindow : Window
         window.Closed += (_, _) => _approvals.Remove(id);
         SoundStore.PlayApprovalCurrent();
         window.Show();
+    }
+
+    private void ShowDiff(Core.Diff.DiffRequest request)
+    {
+        var window = new DiffWindow(request) { Owner = this };
+        _diffs.Add(window);
+        window.Closed += (_, _) => _diffs.Remove(window);
+        window.Show();
+    }
+
+    private async Task AraxisAsync(Core.Diff.DiffRequest request)
+    {
+        try
+        {
+            await DiffWindow.AraxisAsync(request);
+        }
+        catch (Exception error)
+        {
+            List.ShowStatusText("Araxis не открыт: " + error.Message, error: true);
+        }
     }
 
     // ---- the bar ----
@@ -251,6 +274,7 @@ public partial class MainWindow : Window
             case Key.OemMinus or Key.Subtract when ctrl:
                 foreach (var panel in new FrameworkElement[] { List, Stream, Editor })
                     Zoom(panel, key is Key.OemPlus or Key.Add ? 1 : -1);
+                foreach (var diff in _diffs) diff.Zoom(key is Key.OemPlus or Key.Add ? 1 : -1);
                 break;
             case Key.P when ctrl:
                 // Marked before the await: routing goes on as soon as the handler yields.
