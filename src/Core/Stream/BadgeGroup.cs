@@ -19,8 +19,6 @@ public sealed class BadgeGroup
 
     public bool HasPath => !string.IsNullOrWhiteSpace(Path);
 
-    public int Count => Calls.Count;
-
     public string Name => Calls.Count == 1 ? First.BadgeName : $"{Label} ×{Calls.Count}";
 
     private string Label => First.IsThinking ? "Thinking"
