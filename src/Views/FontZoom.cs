@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Documents;
 using System.Windows.Media;
 
@@ -25,9 +26,10 @@ public static class FontZoom
         for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
         {
             var child = VisualTreeHelper.GetChild(parent, i);
-            // An inherited size follows its zoomed parent; only sizes set on the element itself or
-            // by its style are scaled.
-            if (child is Control or TextBlock && (!double.IsNaN((double)child.GetValue(BaseSizeProperty))
+            // An inherited size follows its zoomed parent, and a bound one (the row's status dot on
+            // the list's Scale) follows the zoom through its binding; only sizes set on the element
+            // itself or by its style are scaled.
+            if (child is Control or TextBlock && !BindingOperations.IsDataBound(child, TextElement.FontSizeProperty) && (!double.IsNaN((double)child.GetValue(BaseSizeProperty))
                 || DependencyPropertyHelper.GetValueSource(child, TextElement.FontSizeProperty).BaseValueSource
                     is not (BaseValueSource.Inherited or BaseValueSource.Default)))
                 Scale(child, factor);

@@ -525,17 +525,18 @@ public partial class StreamPanel : UserControl
         _turnKeys = null;
         blocks = DisplayBlocks();
         // Index in the new list of the block currently shown first; -1 when the feed is empty or
-        // that block is gone, which forces a full two-step fill instead of a diff.
+        // that block is gone, above 0 when blocks now stand before it (a filter switched off).
+        // Either forces a full two-step fill, since the diff only appends after that block.
         var first = _blocks.Count == 0 ? -1 : blocks.FindIndex(item => item.Key == _blocks[0].Key);
-        if (first < 0)
+        if (first != 0)
         {
             StartFill(atBottom, anchor);
         }
         else
         {
             // Counts shown blocks whose signature matches the new block at the same distance from
-            // the first. With first = 5 and 8 of 10 shown matching, the last 2 are removed and new
-            // blocks are added from index 13 on.
+            // the first. With 8 of 10 shown matching, the last 2 are removed and new blocks are added
+            // from index 8 on.
             var prefix = 0;
             while (prefix < _blocks.Count && first + prefix < blocks.Count
                 && string.Equals(_blocks[prefix].Signature, blocks[first + prefix].Signature, StringComparison.Ordinal)) prefix++;

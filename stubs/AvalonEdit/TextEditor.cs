@@ -32,6 +32,9 @@ public class TextEditor : TextBox
             TextArea.TextView.Redraw();
         };
         Document.TextChanged += (_, _) => { if (Text != Document.Text) Text = Document.Text; };
+        // The adorner layer does not follow the editor's visibility, so the layer redraws, empty
+        // while the editor (or a panel or tab around it) is hidden.
+        IsVisibleChanged += (_, _) => _layer?.InvalidateVisual();
         AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler((_, _) => TextArea.TextView.Redraw()));
         Loaded += (_, _) =>
         {
@@ -87,7 +90,7 @@ public class TextEditor : TextBox
         protected override void OnRender(DrawingContext drawing)
         {
             var transformers = _editor.TextArea.TextView.LineTransformers;
-            if (transformers.Count == 0 || _editor.Template?.FindName("PART_ContentHost", _editor) is not ScrollViewer viewer)
+            if (!_editor.IsVisible || transformers.Count == 0 || _editor.Template?.FindName("PART_ContentHost", _editor) is not ScrollViewer viewer)
                 return;
             var origin = viewer.TranslatePoint(new Point(0, 0), _editor);
             drawing.PushClip(new RectangleGeometry(new Rect(origin, new Size(viewer.ViewportWidth, viewer.ViewportHeight))));
