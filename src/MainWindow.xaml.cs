@@ -305,10 +305,10 @@ public partial class MainWindow : Window
                 }
                 else handled = false;
                 break;
-            case Key.Up or Key.Down when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None:
+            case Key.Up or Key.Down when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None && !TypingInList():
                 List.CursorStep(key == Key.Up ? -1 : 1);
                 break;
-            case Key.Enter when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None:
+            case Key.Enter when List.IsSelecting && Keyboard.Modifiers == ModifierKeys.None && !TypingInList():
                 List.CommitCursor();
                 break;
             case Key.V when ctrl && _active == Stream && Clipboard.ContainsText():
@@ -321,6 +321,11 @@ public partial class MainWindow : Window
         }
         if (handled) e.Handled = true;
     }
+
+    // A create or rename box inside the list keeps Enter and the arrows; the name search box is the
+    // one meant to move and pick in the list.
+    private bool TypingInList() =>
+        Keyboard.FocusedElement is TextBox box && box != List.NameSearchEdit && List.IsAncestorOf(box);
 
     // ---- the open session ----
 

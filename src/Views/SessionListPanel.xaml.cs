@@ -1945,8 +1945,13 @@ public partial class SessionListPanel : UserControl
 		}
 		finally { BusyChanged?.Invoke(this, false); }
 		SessionList.SelectedItems.Clear();
-		// A deleted saved selection is dropped so the refresh does not restore it.
-		if (!string.IsNullOrEmpty(_savedSelection) && selected.Any(item => item.Id == _savedSelection)) _savedSelection = null;
+		// A deleted open session is left, as on Esc: the saved selection is dropped so the refresh
+		// does not restore it, and the panels are told: an emptied selection raises no SessionSelected.
+		if (!string.IsNullOrEmpty(_savedSelection) && selected.Any(item => item.Id == _savedSelection))
+		{
+			_savedSelection = null;
+			SessionSelected?.Invoke(this, null);
+		}
 		await RefreshAsync();
 		if (failed.Count == 0) SetStatus(selected.Count == 1 ? "Сессия удалена" : $"Удалено сессий: {selected.Count}");
 		else SetStatus("Не удалилось: " + string.Join("; ", failed), error: true);

@@ -8,7 +8,7 @@ using Orchestratus.Core.Settings;
 namespace Orchestratus.Views;
 
 /// <summary>
-/// Настройки приложения: звуки, режим отправки, правила и соединение с сервером.
+/// Настройки приложения: звуки, режим отправки, правила, соединение с сервером и тема.
 /// Каждый выбор сохраняется сразу.
 /// </summary>
 public partial class SettingsWindow : Window
@@ -20,6 +20,7 @@ public partial class SettingsWindow : Window
     /// </summary>
     private bool _loadingSound;
     private bool _loadingSendMode;
+    private bool _loadingTheme;
 
     /// <param name="remoteLocked">Соединение уже поднято — поля только для чтения.</param>
     public SettingsWindow(bool remoteLocked = false)
@@ -37,6 +38,7 @@ public partial class SettingsWindow : Window
         ShowSound();
         ShowApproval();
         ShowSendMode();
+        ShowTheme();
         var (url, allow, token) = RemoteStore.Load();
         RemoteAddressBox.Text = url;
         RemoteAllowBox.Text = allow;
@@ -236,6 +238,34 @@ public partial class SettingsWindow : Window
     {
         SendModeHint.Text = text;
         SendModeHint.SetResourceReference(TextBlock.ForegroundProperty, brush);
+    }
+
+    private void ShowTheme()
+    {
+        var theme = ThemeStore.Load();
+        // The same guard as the send mode: checking a button on load does not save it.
+        _loadingTheme = true;
+        try
+        {
+            LightTheme.IsChecked = theme == ThemeSetting.Light;
+            DarkTheme.IsChecked = theme == ThemeSetting.Dark;
+            SystemTheme.IsChecked = theme == ThemeSetting.System;
+        }
+        finally
+        {
+            _loadingTheme = false;
+        }
+    }
+
+    /// <summary>Выбор темы сохраняется и применяется сразу.</summary>
+    private void Theme_Changed(object sender, RoutedEventArgs e)
+    {
+        if (_loadingTheme) return;
+        var theme = DarkTheme.IsChecked == true ? ThemeSetting.Dark
+            : SystemTheme.IsChecked == true ? ThemeSetting.System
+            : ThemeSetting.Light;
+        ThemeStore.Save(theme);
+        ((App)Application.Current).ApplyTheme(theme);
     }
 
     private void RulesName_Changed(object sender, RoutedEventArgs e)
