@@ -54,7 +54,12 @@ for (const name of fs.readdirSync(sessionsDir).filter((file) => file.endsWith('.
 const turns = new Map(); // sessionId -> { client, timers, queue }
 
 function sessionFile(id) { return path.join(sessionsDir, id + '.json'); }
-function save(session) { session.updatedAt = new Date().toISOString(); writeJson(sessionFile(session.id), session); }
+// Only what happens in the transcript (a turn, its answer, an erase, an import) is use and moves
+// the session up the list; flags, names, groups and drafts are not.
+function save(session, used = false) {
+  if (used) session.updatedAt = new Date().toISOString();
+  writeJson(sessionFile(session.id), session);
+}
 
 function newSession(title, from = {}) {
   const id = crypto.randomUUID();
@@ -75,9 +80,10 @@ function normalizeGroup(name) { return String(name ?? '').replace(/\s+/g, ' ').t
 
 function holderFor(session, client) {
   const turn = turns.get(session.id);
-  if (turn && turn.client === client) return 'ours';
+  // A released turn has no holder: it is nobody's, not everybody else's.
+  if (turn?.client && turn.client === client) return 'ours';
   if (selectors(session.id).includes(client)) return 'selected';
-  if (turn || selectors(session.id).length > 0) return 'remote-selected';
+  if (turn?.client || selectors(session.id).length > 0) return 'remote-selected';
   return 'none';
 }
 
@@ -142,7 +148,7 @@ function pushSnapshot(session, client) {
 
 function append(session, ...events) {
   session.events.push(...events);
-  save(session);
+  save(session, true);
   toSelectors(session.id, { type: 'patch', sessionId: session.id, appended: events, updated: [], indexes: [] });
 }
 
@@ -189,8 +195,9 @@ function finish(session) {
 function endTurn(session) {
   const turn = finish(session);
   if (!turn) return;
-  session.unread = true;
-  save(session);
+  // The answer is unread only where no client has the session open.
+  if (selectors(session.id).length === 0) session.unread = true;
+  save(session, true);
   log(`ход закончен: ${session.id}`);
   if (turn.queue.length > 0) startTurn(session, turn.client, turn.queue.join('\n\n'));
   pushRows();
@@ -207,7 +214,7 @@ function stopTurn(session) {
     updated.push(event);
     indexes.push(index);
   });
-  save(session);
+  save(session, true);
   if (updated.length > 0) toSelectors(session.id, { type: 'patch', sessionId: session.id, appended: [], updated, indexes });
   log(`ход остановлен: ${session.id}`);
   pushRows();
@@ -422,8 +429,9 @@ async function handle(req, res) {
       stopTurn(session);
       return reply(res, 200, { ok: true });
     case 'POST sessions release':
-      for (const [key, id] of client.selections) if (id === session.id) client.selections.delete(key);
-      if (turns.get(session.id)?.client === client.id) turns.get(session.id).client = '';
+      // The session is freed from every client's selection and its running turn from its holder.
+      for (const other of clients.values()) for (const [key, id] of other.selections) if (id === session.id) other.selections.delete(key);
+      if (turns.has(session.id)) turns.get(session.id).client = '';
       pushRows();
       return reply(res, 200, { ok: true });
     case 'POST sessions erase': {
@@ -432,7 +440,7 @@ async function handle(req, res) {
         ? ref.callId && event.callId === ref.callId
         : event.id === `${ref.entry}#${ref.record}`);
       session.events = session.events.filter((event) => !gone(event));
-      save(session);
+      save(session, true);
       pushSnapshot(session);
       pushRows();
       return reply(res, 200, { ok: true });
