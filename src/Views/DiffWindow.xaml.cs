@@ -76,7 +76,10 @@ public partial class DiffWindow : Window
             }
             foreach (var content in contents) _documents.Add((content, DiffDocumentBuilder.Build(content)));
             TitleBox.Text = $"{_request.Path}   +{_documents.Sum(d => d.Document.Added)} −{_documents.Sum(d => d.Document.Removed)}";
-            SaveButton.IsEnabled = !_request.Remote && _request.FileSaver != null && _documents.Any(d => d.Content.WholeFile);
+            // With later calls on the file the right side is the file as this turn left it, and
+            // writing it would take those later edits back: only the file as it is now is saved.
+            SaveButton.IsEnabled = !_request.Remote && _request.FileSaver != null && _request.LaterCallIds.Count == 0
+                && _documents.Any(d => d.Content.WholeFile);
             ShowStatus("", false);
             Render(FirstRows);
         }

@@ -52,6 +52,18 @@ public class DiffTests
     }
 
     [Fact]
+    public void Source_takes_an_edit_back_only_where_its_old_text_would_stand_once()
+    {
+        // "b" stands at 0 and 3; only at 3 does putting "ab" back leave a single "ab".
+        var content = Assert.Single(DiffSource.Build("a.txt", [Replace("1", "ab", "b")], [], File("b ab")));
+        Assert.Equal(("b aab", "b ab", true), (content.Before, content.After, content.WholeFile));
+
+        // Both places fit: the edit cannot be placed, and the call shows its own text.
+        content = Assert.Single(DiffSource.Build("a.txt", [Replace("1", "b = 1", "b = 2")], [], File("b = 2\nx\nb = 2\n")));
+        Assert.Equal(("b = 1", "b = 2", false), (content.Before, content.After, content.WholeFile));
+    }
+
+    [Fact]
     public void Source_cuts_an_apply_patch_down_to_the_sections_of_the_path()
     {
         const string patch = "*** Begin Patch\n*** Update File: src/a.txt\n@@\n-old\n+new\n*** Add File: b.txt\n+b\n*** End Patch\n";

@@ -31,8 +31,8 @@ public static class DiffSource
     }
 
     /// <summary>
-    /// The text before one call, or null when it cannot be known: the replaced text is not there,
-    /// or a whole-file write that an earlier text stood before.
+    /// The text before one call, or null when it cannot be known: not exactly one place fits the
+    /// edit, or a whole-file write that an earlier text stood before.
     /// </summary>
     private static string? Undo(string text, ToolCall call, bool first)
     {
@@ -42,8 +42,27 @@ public static class DiffSource
         if (edit.New == null || edit.Old == null)
             return null;
         var inserted = TextLines.ToLf(edit.New);
-        int at = inserted.Length == 0 ? -1 : text.IndexOf(inserted, StringComparison.Ordinal);
-        return at < 0 ? null : text[..at] + TextLines.ToLf(edit.Old) + text[(at + inserted.Length)..];
+        var old = TextLines.ToLf(edit.Old);
+        // The tool replaced an old_str that stood once in the file, so a place of new_str is where
+        // the edit was made only if, with old_str put back there, old_str stands once.
+        string? before = null;
+        for (int at = inserted.Length == 0 ? -1 : text.IndexOf(inserted, StringComparison.Ordinal); at >= 0;
+             at = text.IndexOf(inserted, at + 1, StringComparison.Ordinal))
+        {
+            var candidate = text[..at] + old + text[(at + inserted.Length)..];
+            if (!StandsOnce(candidate, old))
+                continue;
+            if (before != null && before != candidate)
+                return null;
+            before = candidate;
+        }
+        return before;
+    }
+
+    private static bool StandsOnce(string text, string part)
+    {
+        int at = text.IndexOf(part, StringComparison.Ordinal);
+        return at >= 0 && (at == text.Length || text.IndexOf(part, at + 1, StringComparison.Ordinal) < 0);
     }
 
     private static (string? Old, string? New, string? Whole) Edit(JsonElement input) =>
