@@ -106,7 +106,10 @@ public partial class StreamPanel : UserControl
             var entry = new MenuItem
             {
                 Header = System.IO.Path.GetFileName(path),
-                Style = (Style)FindResource("BadgeMenuItem")
+                Style = (Style)FindResource("BadgeMenuItem"),
+                // Aero2 draws a submenu's popup in its own light colours whatever the theme, so
+                // its entries take the system's menu text rather than the theme's.
+                Foreground = SystemColors.MenuTextBrush
             };
             var open = path;
             entry.Click += (_, _) => OpenFile(open);

@@ -15,6 +15,8 @@ public partial class StreamPanel {
 				HorizontalAlignment = HorizontalAlignment.Center,
 				VerticalAlignment = VerticalAlignment.Center
 			};
+			// The theme's text until RestoreToolBar paints the row's policy.
+			glyph.SetResourceReference(TextBlock.ForegroundProperty, "Text.Primary");
 			var button = new Button {
 				Content = glyph, Tag = row.Id,
 				Margin = new Thickness(0, 0, 5, 0), Padding = new Thickness(0),
