@@ -29,7 +29,8 @@ public static class FontZoom
             // An inherited size follows its zoomed parent, and a bound one (the row's status dot on
             // the list's Scale) follows the zoom through its binding; only sizes set on the element
             // itself or by its style are scaled.
-            if (child is Control or TextBlock && !BindingOperations.IsDataBound(child, TextElement.FontSizeProperty) && (!double.IsNaN((double)child.GetValue(BaseSizeProperty))
+            if (child is Control or TextBlock && !BindingOperations.IsDataBound(child, TextElement.FontSizeProperty)
+                && (!double.IsNaN((double)child.GetValue(BaseSizeProperty))
                 || DependencyPropertyHelper.GetValueSource(child, TextElement.FontSizeProperty).BaseValueSource
                     is not (BaseValueSource.Inherited or BaseValueSource.Default)))
                 Scale(child, factor);
