@@ -155,6 +155,9 @@ public class BridgeTests
         Assert.Equal(0, await local.DisconnectClientAsync(inbound.Client));
         Assert.Equal(0, await local.GetInboundCountAsync());
 
+        local.Dispose();
+        Assert.Equal(0, await bridge.Client().GetInboundCountAsync());
+
         var wrong = bridge.Client("чужой");
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => wrong.ConnectAsync());
         Assert.Equal("неверный токен", error.Message);

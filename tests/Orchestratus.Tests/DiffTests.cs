@@ -114,6 +114,16 @@ public class DiffTests
     }
 
     [Fact]
+    public void Builder_merges_blocks_that_widening_makes_overlap_on_one_side()
+    {
+        var document = DiffDocumentBuilder.Build("abcdefgz\n", "bcdefg\n");
+
+        var changed = document.Rows.Single(row => row.Left.Kind == DiffLineKind.Removed);
+        Assert.Equal([new DiffSegment("abcdefgz", true)], changed.Left.Segments!);
+        Assert.Equal(new DiffBlock(0, 8, 0, 6), Assert.Single(changed.Blocks));
+    }
+
+    [Fact]
     public void Builder_sorts_patch_lines_by_kind()
     {
         var document = DiffDocumentBuilder.Build(new DiffContent { IsPatch = true, Patch = "*** Update File: a\n@@ x\n ctx\n-old\n+new\n+more\n" });

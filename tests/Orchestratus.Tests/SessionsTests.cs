@@ -61,6 +61,19 @@ public class SessionsTests
     }
 
     [Fact]
+    public void Updater_keeps_a_row_per_server_for_sessions_with_one_id()
+    {
+        SessionKeys.SetServer("home");
+        var rows = new ObservableCollection<SessionItem>();
+        SessionInfo[] sessions = [new() { Id = "x", Title = "здесь", Server = "home", Group = "G" }, new() { Id = "x", Title = "там", Server = "phone" }];
+        SessionListUpdater.Apply(rows, sessions, true, Layout(groups: new SessionGroup { Name = "G" }));
+        SessionListUpdater.Apply(rows, sessions, true, Layout(groups: new SessionGroup { Name = "G" }));
+        SessionKeys.SetServer("");
+
+        Assert.Equal(new[] { "G", "здесь", "Без группы", "там" }, rows.Select(row => row.IsHeader ? row.HeaderText : row.Title));
+    }
+
+    [Fact]
     public void Updater_marks_sessions_of_another_server_as_remote()
     {
         SessionKeys.SetServer("home");
@@ -160,6 +173,14 @@ public class SessionsTests
             Assert.True(new ArchiveStore().IsArchived("s1"));
             Assert.True(store.Set("s1", false));
             Assert.False(new ArchiveStore().IsArchived("s1"));
+            store.MarkMoved();
+            Assert.Empty(new ArchiveStore().Ids);
+
+            Assert.True(new ArchiveStore().Set("s2", true));
+            SessionKeys.SetServer("srv");
+            try { Assert.True(new ArchiveStore().Set("s2", false)); }
+            finally { SessionKeys.SetServer(""); }
+            Assert.False(new ArchiveStore().IsArchived("s2"));
         }
         finally
         {

@@ -53,6 +53,16 @@ public class SettingsTests
         Assert.Equal(ToolStore.Auto, new ToolStore().Get("s2", row));
         new ToolStore().Set("s1", "no-such-row", ToolStore.Off);
         Assert.Equal(ToolStore.Rows.Length, new ToolStore().GetSession("s1").Count);
+        SessionKeys.SetServer("srv");
+        try
+        {
+            new ToolStore().Set("s1", ToolStore.Rows[1].Id, ToolStore.Approve);
+            Assert.Equal(ToolStore.Off, new ToolStore().Get("s1", row));
+        }
+        finally
+        {
+            SessionKeys.SetServer("");
+        }
     });
 
     [Fact]

@@ -72,6 +72,10 @@ public class StreamTests
         Assert.True(block.IsPartlyMarked);
         block.Mark = DeleteMark.All;
         Assert.True(block.IsMarked);
+        var changed = new List<string?>();
+        block.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        block.Message = Message("assistant", "ab");
+        Assert.Contains(nameof(StreamBlock.FullText), changed);
     }
 
     [Fact]

@@ -328,11 +328,11 @@ public static class DiffDocumentBuilder
 
     private static bool Linkable(ChangeBlock previous, ChangeBlock next)
     {
-        // Widening can make blocks touch or overlap, which gives a zero or negative gap. Such
-        // blocks merge, and so do blocks with gaps up to CloseGapChars on both sides.
+        // Widening can make blocks touch or overlap, which gives a zero or negative gap on either
+        // side. Such blocks merge, and so do blocks with gaps up to CloseGapChars on both sides.
         var leftGap = next.LeftStart - (previous.LeftStart + previous.LeftCount);
         var rightGap = next.RightStart - (previous.RightStart + previous.RightCount);
-        return leftGap <= CloseGapChars && rightGap <= CloseGapChars;
+        return Math.Min(leftGap, rightGap) <= 0 || leftGap <= CloseGapChars && rightGap <= CloseGapChars;
     }
 
     /// <summary>

@@ -64,20 +64,24 @@ public sealed class ArchiveStore
         if (string.IsNullOrWhiteSpace(sessionId)) return false;
         var key = SessionKeys.Key(sessionId);
         var bare = SessionKeys.Bare(sessionId);
-        // The bare id is dropped for both archive and unarchive. That removal alone does not count
-        // as a change, so it reaches disk only with the next save.
-        if (bare != key) _ids.Remove(bare);   // прежняя запись под голым идентификатором
-        var changed = archived ? _ids.Add(key) : _ids.Remove(key);
+        // The bare id is dropped for both archive and unarchive, and that removal counts as a
+        // change, so an unarchive of an entry stored only under its bare id is saved.
+        var droppedBare = bare != key && _ids.Remove(bare);   // прежняя запись под голым идентификатором
+        var changed = (archived ? _ids.Add(key) : _ids.Remove(key)) || droppedBare;
         if (changed) Save();
         return changed;
     }
 
     public IReadOnlyCollection<string> Ids => _ids;
 
-    /// <summary>Откладывает файл архива в сторону (<c>.moved</c>), чтобы он больше не читался.</summary>
+    /// <summary>Откладывает файл архива и его копию в сторону (<c>.moved</c>), чтобы они больше не читались.</summary>
     public void MarkMoved()
     {
-        try { if (File.Exists(_path)) File.Move(_path, _path + ".moved", true); }
+        try
+        {
+            if (File.Exists(_path)) File.Move(_path, _path + ".moved", true);
+            if (File.Exists(_backupPath)) File.Move(_backupPath, _backupPath + ".moved", true);
+        }
         catch { }
     }
 

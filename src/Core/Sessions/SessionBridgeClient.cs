@@ -575,14 +575,15 @@ public sealed class SessionBridgeClient : IDisposable {
     static T Deserialize<T>(string text) where T : class =>
         JsonSerializer.Deserialize<T>(text, Json) ?? throw new InvalidOperationException("мост вернул пустой ответ");
     /// <summary>
-    /// _http is cleared first so IsRunning turns false at once. The shutdown request blocks this
-    /// thread for up to 2.5 seconds, and its result and any error are ignored.
+    /// _http is cleared first so IsRunning turns false at once. Only the local bridge is asked to
+    /// shut down (a remote one is left to others; its callers say bye first). That request blocks
+    /// this thread for up to 2.5 seconds, and its result and any error are ignored.
     /// </summary>
     void Stop() {
         var http = _http;
         _http = null;
         if (http is not null) {
-            try { http.PostAsync("shutdown", null).Wait(2500); } catch { }
+            if (!_remote) try { http.PostAsync("shutdown", null).Wait(2500); } catch { }
             http.Dispose();
         }
         if (_process is null) return;

@@ -66,6 +66,8 @@ public sealed class SessionItem : INotifyPropertyChanged
 
     // Стабильный id: сессии — session id, группы — ключ группы
     public string Id { get; }
+    /// <summary>The session's server, as the last update gave it; empty for headers.</summary>
+    public string Server { get; private set; } = "";
     /// <summary>
     /// The prefix keeps a group and a session with the same id apart, e.g. "group:x" and
     /// "session:x".
@@ -293,6 +295,7 @@ public sealed class SessionItem : INotifyPropertyChanged
         IsNew       = info.IsUnread;
         HasDraft    = info.HasDraft;
         Group = info.Group ?? "";
+        Server = info.Server;
         ContextPercent = info.ContextPercent;
         Status = info.Status;
         IsPlanned = info.IsPlanned;

@@ -86,7 +86,7 @@ public static class SessionListUpdater
                 .ToList();
             foreach (var member in members)
             {
-                allCustomMembers.Add(member.Id);
+                allCustomMembers.Add(member.Server + "/" + member.Id);
             }
 
             SessionItem header = Header(target, "group:" + name,
@@ -110,7 +110,7 @@ public static class SessionListUpdater
 
         // Без группы — та же сортировка, что и внутри групп.
         var others = unique
-            .Where(session => !allCustomMembers.Contains(session.Id))
+            .Where(session => !allCustomMembers.Contains(session.Server + "/" + session.Id))
             .OrderByDescending(session => starMode && session.IsFavorited)
             .ThenByDescending(LastUsed)
             .ThenBy(session => SessionInfo.NormalizeTitle(session.Title), StringComparer.CurrentCultureIgnoreCase)
@@ -197,7 +197,8 @@ public static class SessionListUpdater
     {
         // Строка уже есть — обновляется на месте, чтобы её состояние и выбор
         // не терялись и не мигали при каждом опросе.
-        SessionItem existing = target.FirstOrDefault(item => !item.IsHeader && item.Id == info.Id);
+        // The server is matched too, since two servers can hold sessions with the same id.
+        SessionItem existing = target.FirstOrDefault(item => !item.IsHeader && item.Id == info.Id && item.Server == info.Server);
         SessionItem item = existing ?? new SessionItem(info);
         if (existing == null)
         {

@@ -126,8 +126,8 @@ public sealed class ToolStore
         if (string.IsNullOrEmpty(sessionId) || !Rows.Any(item => item.Id == row)) return;
         var key = SessionKeys.Key(sessionId);
         var bare = SessionKeys.Bare(sessionId);
-        // The bare entry is removed, not copied under the key.
-        if (bare != key) _sessions.Remove(bare);
+        // The bare entry is moved under the key, as Get does, or dropped when the key already has one.
+        if (bare != key && _sessions.Remove(bare, out var stored)) _sessions.TryAdd(key, stored);
         if (!_sessions.TryGetValue(key, out var session))
         {
             session = new(StringComparer.Ordinal);

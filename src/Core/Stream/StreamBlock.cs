@@ -30,7 +30,7 @@ public sealed class StreamBlock : System.ComponentModel.INotifyPropertyChanged
     public IReadOnlyList<StreamPart> Parts { get; init; } = [];
 
     /// <summary>This block's message event; for a block of parts, the last part's event.</summary>
-    public StreamEvent Message { get => _message; set { if (ReferenceEquals(_message, value)) return; _message = value; OnPropertyChanged(nameof(Message)); } }
+    public StreamEvent Message { get => _message; set { if (ReferenceEquals(_message, value)) return; _message = value; OnPropertyChanged(nameof(Message)); OnPropertyChanged(nameof(FullText)); } }
 
     /// <summary>Whether this block groups one or more badges, so it should show them.</summary>
     public bool IsBadges => Badges.Count > 0;
