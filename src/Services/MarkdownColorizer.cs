@@ -73,7 +73,9 @@ public sealed class MarkdownColorizer : DocumentColorizingTransformer
             Paint(start, quote.Groups[3].Index, quote.Groups[3].Length, "MdQuote");
         }
 
-        var list = ListMark.Match(text);
+        // Inside a quote the list marker is looked for after the quote's steps.
+        var from = quote.Success ? quote.Groups[3].Index : 0;
+        var list = ListMark.Match(text, from, text.Length - from);
         if (list.Success)
             Paint(start, list.Groups[2].Index, list.Groups[2].Length, "MdMarker");
 

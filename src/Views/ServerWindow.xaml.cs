@@ -27,6 +27,8 @@ public partial class ServerWindow : Window
     /// <summary>Сессии обновляем не на каждом заходе, иначе список вечно перерисовывается.</summary>
     private int _tick;
 
+    private bool _closed;
+
     public ServerWindow(SessionBridgeClient bridge)
     {
         InitializeComponent();
@@ -40,10 +42,11 @@ public partial class ServerWindow : Window
             // The first refresh finishes before the timer starts, so the first tick comes two
             // seconds after it.
             await RefreshAsync();
-            _timer.Start();
+            // A window closed while that refresh was awaited starts no timer.
+            if (!_closed) _timer.Start();
         };
         // Stops ticks from querying the bridge after the window is gone.
-        Closed += (_, _) => _timer.Stop();
+        Closed += (_, _) => { _closed = true; _timer.Stop(); };
     }
 
     private async Task RefreshAsync()

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -372,9 +373,10 @@ public partial class SessionGroupHeader : UserControl
 
         e.Handled = true;
         StopNameClick();
-        // The toggle waits 260 ms so that the second press of a double-click can stop it before it
-        // fires. Two presses 200 ms apart start a rename and never collapse the group.
-        _nameClickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(260) };
+        // The toggle waits the system double-click time so that the second press of a double-click
+        // can stop it before it fires. Two presses inside that time start a rename and never
+        // collapse the group.
+        _nameClickTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(GetDoubleClickTime()) };
         _nameClickTimer.Tick += (_, _) =>
         {
             StopNameClick();
@@ -570,4 +572,8 @@ public partial class SessionGroupHeader : UserControl
         }
         return null;
     }
+
+    /// <summary>The system double-click time, in milliseconds.</summary>
+    [DllImport("user32.dll")]
+    private static extern uint GetDoubleClickTime();
 }

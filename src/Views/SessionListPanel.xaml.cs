@@ -32,6 +32,7 @@ public partial class SessionListPanel : UserControl
 {
 	private readonly SessionBridgeClient _bridge = new();
 	private bool _archiveMoved;
+	private bool _groupsMoved;
 	private readonly GroupStore _groups = new();
 	private readonly ArchiveStore _archive = new();
 	private SessionBridgeClient? _remote;
@@ -351,7 +352,10 @@ public partial class SessionListPanel : UserControl
 	/// <summary>Группы прошлого локального хранилища — разовый перенос на сервер сессии.</summary>
 	private async Task MoveGroupsToServerAsync()
 	{
-		if (_groups.Legacy.Count == 0) return;
+		// Like the archive move: once per panel, stopping at the first failed id, and the legacy
+		// entries are cleared only when every id went through.
+		if (_groupsMoved || _groups.Legacy.Count == 0) return;
+		_groupsMoved = true;
 		int moved = 0;
 		foreach (var legacy in _groups.Legacy)
 		{
@@ -363,16 +367,18 @@ public partial class SessionListPanel : UserControl
 				if (sessionId.Length == 0) continue;
 				try
 				{
-					// Each session goes to the machine its id routes to. Failures are skipped and
-					// only successful moves are counted.
+					// Each session goes to the machine its id routes to.
 					await BridgeFor(sessionId).SetGroupAsync(sessionId, name);
 					moved++;
 				}
-				catch (Exception) { }
+				catch (Exception ex)
+				{
+					SetStatus("Группы не перенеслись: " + ex.Message, error: true);
+					return;
+				}
 			}
 		}
 
-		// Legacy entries are cleared regardless of how many moves succeeded.
 		_groups.ClearLegacy();
 		if (moved > 0) SetStatus("Группы перенесены на сервер: " + moved);
 	}

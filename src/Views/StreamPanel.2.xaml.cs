@@ -343,7 +343,7 @@ public partial class StreamPanel : UserControl
 
     /// <summary>Steps a badges block one level up or down. Moving to or from level 3
     /// moves the whole turn instead. Otherwise the block alone changes, and its
-    /// override is dropped when it matches the default level.</summary>
+    /// override is dropped when it matches its turn's level.</summary>
     private void StepBlockLevel(object? sender, int step)
     {
         if (sender is not FrameworkElement { DataContext: StreamBlock block }) return;
@@ -359,9 +359,9 @@ public partial class StreamPanel : UserControl
             return;
         }
         block.Level = next;
-        // Only a level that differs from _detailLevel is kept as an override; otherwise the block
-        // falls back to its turn's level.
-        if (next == _detailLevel) _blockLevels.Remove(block.Key);
+        // Only a level that differs from its turn's level is kept as an override; otherwise the
+        // block falls back to that level.
+        if (next == TurnLevel(TurnKeyOf(block))) _blockLevels.Remove(block.Key);
         else _blockLevels[block.Key] = next;
         // Changing Level may reload the block's badges. Marking every stamp flashed keeps pending
         // flashes from firing on them.

@@ -122,7 +122,7 @@ public partial class StreamPanel {
 		var refilter = _onlyPinned;
 		SavePins();
 		foreach (var block in _blocks) {
-			if (block.Pin?.Key == key) { block.Pin = null; }
+			if (block.Pin?.Key == key) { block.Pin = null; ShowTrayFor(block); }
 		}
 		// The block may be hidden by the filter and absent from _blocks, so _all is cleared too.
 		var hidden = _all.FirstOrDefault(item => item.Key == key);
@@ -258,6 +258,9 @@ public partial class StreamPanel {
 		_fillGeneration++;
 		_blocks.Clear();
 		foreach (var shown in DisplayBlocks()) { _blocks.Add(Prepare(shown)); }
+		// The full list also ends a pending idle fill, which the bump above cancels.
+		SetScrollBar(true);
+		ShowLoading(false);
 		StreamList.UpdateLayout();
 		UpdateJumpButton();
 	}

@@ -432,11 +432,13 @@ public partial class StreamPanel : UserControl
 
     private List<StreamBlock> DisplayBlocks()
     {
-        // Pins are looked up only for blocks that have a turn key.
+        // Pins are looked up only for blocks that have a turn key; a parts block hosts the pin of
+        // any of its parts, as PinBlock sets it.
         var blocks = TurnSummary.Build(_all, _marksRunning, TurnLevel);
         foreach (var block in blocks)
             if (block.TurnKey.Length > 0)
-                block.Pin = _pins.FirstOrDefault(pin => string.Equals(pin.Key, block.Key, StringComparison.Ordinal));
+                block.Pin = _pins.FirstOrDefault(pin => string.Equals(pin.Key, block.Key, StringComparison.Ordinal)
+                    || block.Parts.Any(part => string.Equals(pin.Key, part.Key, StringComparison.Ordinal)));
         if (_onlyUser) blocks = OnlyUserBlocks(blocks).ToList();
         if (!_onlyPinned) return blocks;
         return blocks.Where(IsPinnedBlock).ToList();
@@ -460,6 +462,10 @@ public partial class StreamPanel : UserControl
         _fillGeneration++;
         _blocks.Clear();
         foreach (var block in DisplayBlocks()) _blocks.Add(Prepare(block));
+        // A pending idle fill is cancelled above, and this full list does its work, so its scroll
+        // bar and loading indicator are put back here.
+        SetScrollBar(true);
+        ShowLoading(false);
         StreamList.UpdateLayout();
         if (atBottom) ScrollToEnd(false);
         else
@@ -602,11 +608,11 @@ public partial class StreamPanel : UserControl
         _fillPending = generation;
         // ApplicationIdle lets the first ten blocks render and take input before the full list is
         // built.
-        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(FillRest));
+        Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(() => FillRest(atBottom ? null : anchor)));
     }
 
     // Полоска прокрутки возвращается только после досыпки.
-    private void FillRest()
+    private void FillRest((string Key, double Offset)? anchor)
     {
         // RebuildFeed and StartFill bump the generation, so a later fill or rebuild cancels this
         // scheduled pass.
@@ -616,7 +622,9 @@ public partial class StreamPanel : UserControl
         _blocks.Clear();
         foreach (var block in blocks) _blocks.Add(Prepare(block));
         StreamList.UpdateLayout();
-        ScrollToEnd(false);
+        // The anchor the first pass restored is kept; without one the feed follows its end.
+        if (anchor is { } spot) RevealBlock(spot.Key, spot.Offset);
+        else ScrollToEnd(false);
         SetScrollBar(true);
         PaintMarks();
         UpdateJumpButton();
