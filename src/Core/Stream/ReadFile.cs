@@ -7,5 +7,5 @@ public sealed record ReadFile(string Path, int? Start, int? End)
     public string Name => System.IO.Path.GetFileName(Path);
 
     /// <summary>The file and the lines it asked for, written the way the body writes its own list down: file (lines 30-120);</summary>
-    public string Label => Start is { } start && End is { } end ? $"{Name} (lines {start}-{end});" : Start is { } far ? $"{Name} (from line {far});" : End is { } near ? $"{Name} (to line {near});" : Name + ";";
+    public string Label => Start is { } start && End is { } end ? $"{Name} (lines {start}-{end});" : Start is { } first ? $"{Name} (from line {first});" : End is { } last ? $"{Name} (to line {last});" : Name + ";";
 }
