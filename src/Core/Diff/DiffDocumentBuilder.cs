@@ -5,22 +5,22 @@ using PlexChangeType = DiffPlex.DiffBuilder.Model.ChangeType;
 
 namespace Orchestratus.Core.Diff;
 
-/// <summary>`Строит неизменяемую модель отображения для текста или патча.`</summary>
+/// <summary>Строит неизменяемую модель отображения для текста или патча.</summary>
 public static class DiffDocumentBuilder
 {
-    /// <summary>`Верхняя граница числа строк: выше неё внутристрочная разбивка не строится.`</summary>
+    /// <summary>Верхняя граница числа строк: выше неё внутристрочная разбивка не строится.</summary>
     public const int IntraLineLimit = 20000;
 
-    /// <summary>`Граница длины отдельной пары строк: посимвольное сравнение квадратично.`</summary>
+    /// <summary>Граница длины отдельной пары строк: посимвольное сравнение квадратично.</summary>
     private const int IntraLineColumnLimit = 4000;
 
-    /// <summary>`Изменения через такой зазор стоят подсветкой одним сплошным куском.`</summary>
+    /// <summary>Изменения через такой зазор стоят подсветкой одним сплошным куском.</summary>
     private const int CloseGapChars = 5;
 
-    /// <summary>`Коротким словом считается запись до десяти букв: такие границы размывают сегмент.`</summary>
+    /// <summary>Коротким словом считается запись до десяти букв: такие границы размывают сегмент.</summary>
     private const int ShortWordChars = 10;
 
-    /// <summary>`Строит модель, подбирая внутристрочное выделение по размеру содержимого.`</summary>
+    /// <summary>Строит модель, подбирая внутристрочное выделение по размеру содержимого.</summary>
     public static DiffDocument Build(DiffContent content)
     {
         if (!content.IsPatch)
@@ -31,7 +31,7 @@ public static class DiffDocumentBuilder
         return BuildPatch(content);
     }
 
-    /// <summary>`Строит построчную модель для пары текстов.`</summary>
+    /// <summary>Строит построчную модель для пары текстов.</summary>
     public static DiffDocument Build(string before, string after) => BuildRows(before, after);
 
     private static DiffDocument BuildPatch(DiffContent content)

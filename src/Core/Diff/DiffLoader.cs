@@ -1,45 +1,43 @@
-using Orchestratus.Core;
-
 namespace Orchestratus.Core.Diff;
 
-/// <summary>`Запрос содержимого сравнения.`</summary>
+/// <summary>Запрос содержимого сравнения.</summary>
 public sealed class DiffRequest
 {
-    /// <summary>`Сессия, к которой относятся вызовы.`</summary>
+    /// <summary>Сессия, к которой относятся вызовы.</summary>
     public string SessionId { get; init; } = "";
 
-    /// <summary>`Файл, общий для сравниваемых вызовов.`</summary>
+    /// <summary>Файл, общий для сравниваемых вызовов.</summary>
     public string Path { get; init; } = "";
 
-    /// <summary>`Инструмент вызовов: для apply_patch файл сессии не читается.`</summary>
+    /// <summary>Инструмент вызовов: для apply_patch файл сессии не читается.</summary>
     public string Tool { get; init; } = "";
 
-    /// <summary>`Сравниваемые вызовы в порядке их совершения.`</summary>
+    /// <summary>Сравниваемые вызовы в порядке их совершения.</summary>
     public IReadOnlyList<string> CallIds { get; init; } = Array.Empty<string>();
 
-    /// <summary>`Вызовы, следующие за сравниваемыми.`</summary>
+    /// <summary>Вызовы, следующие за сравниваемыми.</summary>
     public IReadOnlyList<string> LaterCallIds { get; init; } = Array.Empty<string>();
 
-    /// <summary>`Подгружает вызов по идентификатору; null — нет связи с мостом.`</summary>
+    /// <summary>Подгружает вызов по идентификатору; null — нет связи с мостом.</summary>
     public Func<string, string, CancellationToken, Task<ToolCall>>? Loader { get; init; }
 
-    /// <summary>`Возвращает файл сессии в его текущем состоянии.`</summary>
+    /// <summary>Возвращает файл сессии в его текущем состоянии.</summary>
     public Func<string, string, CancellationToken, Task<SessionFile>>? FileLoader { get; init; }
 
-    /// <summary>`Записывает файл сессии.`</summary>
+    /// <summary>Записывает файл сессии.</summary>
     public Func<string, string, string, CancellationToken, Task>? FileSaver { get; init; }
 
-    /// <summary>`Признак удалённой сессии.`</summary>
+    /// <summary>Признак удалённой сессии.</summary>
     public bool Remote { get; init; }
 
-    /// <summary>`Сравнение, уже собранное вызывающей стороной.`</summary>
+    /// <summary>Сравнение, уже собранное вызывающей стороной.</summary>
     public DiffContent? Ready { get; init; }
 }
 
-/// <summary>`Загружает вызовы и собирает список сравнимых пар для окна.`</summary>
+/// <summary>Загружает вызовы и собирает список сравнимых пар для окна.</summary>
 public static class DiffLoader
 {
-    /// <summary>`Подгружает вызовы и файл сессии и строит список сравнений.`</summary>
+    /// <summary>Подгружает вызовы и файл сессии и строит список сравнений.</summary>
     public static async Task<List<DiffContent>> LoadAsync(DiffRequest request, CancellationToken ct = default)
     {
         // A missing call loader fails before anything is requested. A missing file loader fails
@@ -56,7 +54,7 @@ public static class DiffLoader
             : DiffSource.Build(request.Path, calls, laterCalls, file).ToList();
     }
 
-    /// <summary>`Читает файл сессии; для apply_patch файл не нужен.`</summary>
+    /// <summary>Читает файл сессии; для apply_patch файл не нужен.</summary>
     private static async Task<SessionFile> LoadFileAsync(
         DiffRequest request, CancellationToken ct)
     {

@@ -1,7 +1,4 @@
-using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Windows.Threading;
-using Orchestratus.Core.Sessions;
 
 namespace Orchestratus.Core.Loading;
 

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using Orchestratus.Core.Sessions;
+using Orchestratus.Core.Stream;
 
 namespace Orchestratus.Core.Loading;
 
@@ -55,31 +56,31 @@ public sealed class LoadService : IDisposable
             clock.Restart();
             // Builds from scratch. The null, -1 and 0 arguments match what BuildAsync passes when
             // there is no previous snapshot.
-            var blocks = Core.Stream.StreamBlockBuilder.Build(events, null, -1, 0, out int prompt, out int promptBlocks);
+            var blocks = StreamBlockBuilder.Build(events, null, -1, 0, out int prompt, out int promptBlocks);
             PerfLog.Write("блоки", clock.Elapsed.TotalMilliseconds, "поток " + sessionId);
             return new StreamSnapshot
             {
                 Events = events,
                 Blocks = blocks,
-                Signature = Core.Stream.StreamBlockBuilder.SignatureOf(blocks),
+                Signature = StreamBlockBuilder.SignatureOf(blocks),
                 Prompt = prompt,
                 PromptBlocks = promptBlocks
             };
         }, ct);
 
-    public Task<StreamSnapshot> BuildAsync(IReadOnlyList<Core.Stream.StreamEvent> events, StreamSnapshot? previous = null, CancellationToken ct = default) =>
+    public Task<StreamSnapshot> BuildAsync(IReadOnlyList<StreamEvent> events, StreamSnapshot? previous = null, CancellationToken ct = default) =>
         Run(() =>
         {
             ct.ThrowIfCancellationRequested();
             var clock = Stopwatch.StartNew();
             // Continues from the previous snapshot's blocks and prompt values, when one is given.
-            var blocks = Core.Stream.StreamBlockBuilder.Build(events, previous?.Blocks, previous?.Prompt ?? -1, previous?.PromptBlocks ?? 0, out int prompt, out int promptBlocks);
+            var blocks = StreamBlockBuilder.Build(events, previous?.Blocks, previous?.Prompt ?? -1, previous?.PromptBlocks ?? 0, out int prompt, out int promptBlocks);
             PerfLog.Write("блоки", clock.Elapsed.TotalMilliseconds, "поток " + events.Count);
             return new StreamSnapshot
             {
                 Events = events,
                 Blocks = blocks,
-                Signature = Core.Stream.StreamBlockBuilder.SignatureOf(blocks),
+                Signature = StreamBlockBuilder.SignatureOf(blocks),
                 Prompt = prompt,
                 PromptBlocks = promptBlocks
             };
@@ -156,8 +157,8 @@ public sealed class LoadService : IDisposable
 
 public sealed class StreamSnapshot
 {
-    public IReadOnlyList<Core.Stream.StreamEvent> Events { get; init; } = Array.Empty<Core.Stream.StreamEvent>();
-    public IReadOnlyList<Core.Stream.StreamBlock> Blocks { get; init; } = Array.Empty<Core.Stream.StreamBlock>();
+    public IReadOnlyList<StreamEvent> Events { get; init; } = Array.Empty<StreamEvent>();
+    public IReadOnlyList<StreamBlock> Blocks { get; init; } = Array.Empty<StreamBlock>();
     public string Signature { get; init; } = "";
     public int Prompt { get; init; }
     public int PromptBlocks { get; init; }

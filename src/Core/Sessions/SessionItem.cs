@@ -56,11 +56,11 @@ public sealed class SessionItem : INotifyPropertyChanged
 
     // Избранные: системный узел, не переименовывается и не перетаскивается.
     public static SessionItem FavoritesGroup(int memberCount, bool collapsed)
-        => new("builtin:favorites", "Избранные", false, false, true, false, memberCount, collapsed);
+        => new(GroupStore.FavoritesGroupId, "Избранные", false, false, true, false, memberCount, collapsed);
 
     // «Без группы»: системный узел для сессий вне групп.
     public static SessionItem OthersGroup(int memberCount, bool collapsed)
-        => new("builtin:others", "Без группы", false, false, false, true, memberCount, collapsed);
+        => new(GroupStore.OthersGroupId, "Без группы", false, false, false, true, memberCount, collapsed);
 
     // --- Общие свойства ---
 

@@ -116,10 +116,10 @@ public static class SessionListUpdater
             .ThenBy(session => SessionInfo.NormalizeTitle(session.Title), StringComparer.CurrentCultureIgnoreCase)
             .ToList();
 
-        SessionItem others_header = Header(target, "group:builtin:others",
+        SessionItem othersHeader = Header(target, "group:" + GroupStore.OthersGroupId,
             () => SessionItem.OthersGroup(others.Count, layout.OthersCollapsed));
-        others_header.UpdateGroup("Без группы", others.Count, layout.OthersCollapsed);
-        desired.Add(others_header);
+        othersHeader.UpdateGroup("Без группы", others.Count, layout.OthersCollapsed);
+        desired.Add(othersHeader);
 
         if (!layout.OthersCollapsed)
         {

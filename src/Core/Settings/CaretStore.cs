@@ -39,15 +39,15 @@ public sealed class CaretStore
     public CaretSpot? Get(string sessionId)
     {
         if (string.IsNullOrEmpty(sessionId)) return null;
-        var api = Sessions.SessionKeys.Key(sessionId);
-        if (_spots.TryGetValue(api, out var spot)) return spot;
+        var key = Sessions.SessionKeys.Key(sessionId);
+        if (_spots.TryGetValue(key, out var spot)) return spot;
         // Прежний голый id сессии — перенести на полный ключ.
         var bare = Sessions.SessionKeys.Bare(sessionId);
         // When the full key equals the bare one, there is nothing to move. Moving marks the store
         // dirty so the next Flush rewrites the file.
-        if (api == bare || !_spots.TryGetValue(bare, out spot)) return null;
+        if (key == bare || !_spots.TryGetValue(bare, out spot)) return null;
         _spots.Remove(bare);
-        _spots[api] = spot;
+        _spots[key] = spot;
         _dirty = true;
         return spot;
     }
@@ -55,13 +55,13 @@ public sealed class CaretStore
     public void Set(string sessionId, int start, int length)
     {
         if (string.IsNullOrEmpty(sessionId)) return;
-        var api = Sessions.SessionKeys.Key(sessionId);
+        var key = Sessions.SessionKeys.Key(sessionId);
         // Drops any bare entry so it cannot come back through Get. A negative start or length is
         // stored as 0, and an unchanged spot does not mark the store dirty.
         _spots.Remove(Sessions.SessionKeys.Bare(sessionId));
         var spot = new CaretSpot { Start = Math.Max(0, start), Length = Math.Max(0, length) };
-        if (_spots.TryGetValue(api, out var had) && had.Start == spot.Start && had.Length == spot.Length) return;
-        _spots[api] = spot;
+        if (_spots.TryGetValue(key, out var had) && had.Start == spot.Start && had.Length == spot.Length) return;
+        _spots[key] = spot;
         _dirty = true;
     }
 
