@@ -88,7 +88,7 @@ public partial class ServerWindow : Window
         // A zero or negative port means the card carried none.
         var address = card.Port > 0 ? "127.0.0.1:" + card.Port.ToString(CultureInfo.InvariantCulture) : "адрес неизвестен";
         var id = card.Id.Length > 0 ? card.Id : "нет";
-        ServerLine.Text = $"{"Orchestratus"} {version} · сервер {id} · {address} · клиентов: {card.Clients}";
+        ServerLine.Text = $"Orchestratus {version} · сервер {id} · {address} · клиентов: {card.Clients}";
 
         var memory = card.Memory;
         var caches = card.Caches;

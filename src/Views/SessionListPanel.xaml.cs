@@ -99,7 +99,7 @@ public partial class SessionListPanel : UserControl
 	/// property.
 	/// </summary>
 	public static readonly DependencyProperty RowHeightProperty =
-		DependencyProperty.Register(nameof(RowHeight), typeof(double), typeof(SessionListPanel), new PropertyMetadata(25.0));
+		DependencyProperty.Register(nameof(RowHeight), typeof(double), typeof(SessionListPanel), new PropertyMetadata(BaseRowHeight));
 
 	public double Scale
 	{
@@ -505,8 +505,8 @@ public partial class SessionListPanel : UserControl
 		if (sessions.Count > 0)
 		{
 			var server = sessions[0].Server;
-			var mine = _remote is not null ? _remoteId : "";
-			if (mine.Length > 0 && string.Equals(server, mine, StringComparison.Ordinal))
+			var linked = _remote is not null ? _remoteId : "";
+			if (linked.Length > 0 && string.Equals(server, linked, StringComparison.Ordinal))
 				_remoteRows = sessions;
 			else if (SessionKeys.ServerId.Length == 0 || string.Equals(server, SessionKeys.ServerId, StringComparison.Ordinal))
 				_localSessions = sessions;
@@ -796,7 +796,7 @@ public partial class SessionListPanel : UserControl
 		if (!LinkStore.ClientWasConnected) return;
 		// A machine serving inbound clients does not also link out.
 		if (_remote != null || _inboundClients > 0) return;
-		if (RemoteStore.Load().Item1.Length == 0) return;
+		if (RemoteStore.Load().Address.Length == 0) return;
 		SetConnectionState(LinkState.Busy);
 		await ConnectRemoteAsync();
 		if (_remote is not null) return;
@@ -1479,7 +1479,7 @@ public partial class SessionListPanel : UserControl
 	public void CreateSessionFromKeys(bool withoutGroup)
 	{
 		var groupId = withoutGroup ? null : GroupOfCurrentSession();
-		var target = string.IsNullOrEmpty(groupId) ? "builtin:others" : groupId;
+		var target = string.IsNullOrEmpty(groupId) ? GroupStore.OthersGroupId : groupId;
 		if (BeginGroupSession(target)) return;
 		ShowStatusText("Поле имени не открылось: заголовок группы не показан", error: true);
 	}
@@ -1529,7 +1529,7 @@ public partial class SessionListPanel : UserControl
 	}
 
 	private static string? GroupOrNone(string groupId) =>
-		groupId == "builtin:others" ? null : groupId;
+		groupId == GroupStore.OthersGroupId ? null : groupId;
 
 	private async Task CreateSessionAsync(string title, string? groupId, bool remote = false)
 	{
@@ -1611,8 +1611,8 @@ public partial class SessionListPanel : UserControl
 
 	private void OnGroupCollapseRequested(string groupId, bool collapsed)
 	{
-		if (groupId == "builtin:favorites") _groups.SetFavoritesCollapsed(collapsed);
-		else if (groupId == "builtin:others") _groups.SetOthersCollapsed(collapsed);
+		if (groupId == GroupStore.FavoritesGroupId) _groups.SetFavoritesCollapsed(collapsed);
+		else if (groupId == GroupStore.OthersGroupId) _groups.SetOthersCollapsed(collapsed);
 		else _groups.SetCollapsed(groupId, collapsed);
 		Rebuild(preserveSelection: true);
 		GroupToggled?.Invoke(this, EventArgs.Empty);
@@ -1624,8 +1624,8 @@ public partial class SessionListPanel : UserControl
 		// User groups match without case; the built-in ids match exactly.
 		foreach (var group in _groups.Groups)
 			_groups.SetCollapsed(group.Name, !string.Equals(group.Name, groupId, StringComparison.CurrentCultureIgnoreCase));
-		_groups.SetFavoritesCollapsed(!string.Equals(groupId, "builtin:favorites", StringComparison.Ordinal));
-		_groups.SetOthersCollapsed(!string.Equals(groupId, "builtin:others", StringComparison.Ordinal));
+		_groups.SetFavoritesCollapsed(!string.Equals(groupId, GroupStore.FavoritesGroupId, StringComparison.Ordinal));
+		_groups.SetOthersCollapsed(!string.Equals(groupId, GroupStore.OthersGroupId, StringComparison.Ordinal));
 		Rebuild(preserveSelection: true);
 		GroupToggled?.Invoke(this, EventArgs.Empty);
 	}
@@ -1638,10 +1638,10 @@ public partial class SessionListPanel : UserControl
 	private async void OnSessionDropped(string sessionId, string groupId)
 	{
 		// Группа «Избранное» — отображение членства без записи: не бросаем туда сессию.
-		if (groupId == "builtin:favorites") return;
+		if (groupId == GroupStore.FavoritesGroupId) return;
 		// Dropping on the others group stores an empty group, which takes the session out of its
 		// group. Routing uses the full id, while the server receives SessionKeys.Bare of it.
-		var group = groupId == "builtin:others" ? "" : SessionInfo.NormalizeTitle(groupId);
+		var group = groupId == GroupStore.OthersGroupId ? "" : SessionInfo.NormalizeTitle(groupId);
 		try { await BridgeFor(sessionId).SetGroupAsync(SessionKeys.Bare(sessionId), group); }
 		catch (Exception ex) { SetStatus("Сессия не перенесена: " + ex.Message, error: true); return; }
 		_groups.Remember(group);
@@ -1838,10 +1838,9 @@ public partial class SessionListPanel : UserControl
 		_dragArmed = false;
 		_dragSession = null;
 		_pressItem = null;
-		// DoDragDrop returns only when the drop has finished. The format name
-		// "Orchestratus.Session" carries the session id, and a drop target has to read that same
-		// name.
-		DragDrop.DoDragDrop(SessionList, new DataObject("Orchestratus.Session", dragged.Id), DragDropEffects.Move);
+		// DoDragDrop returns only when the drop has finished. The session id travels under the
+		// headers' SessionDragFormat, the name their drop reads.
+		DragDrop.DoDragDrop(SessionList, new DataObject(SessionGroupHeader.SessionDragFormat, dragged.Id), DragDropEffects.Move);
 	}
 
 	/// <summary>

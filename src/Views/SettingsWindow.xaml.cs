@@ -84,7 +84,7 @@ public partial class SettingsWindow : Window
         if (SoundStore.IsFile(_sound.Value))
             return $"Звук окончания хода: файл {Path.GetFileName(_sound.Value)}.";
         // The option "нет" is shown as the sound being off.
-        if (_sound.Value != "нет")
+        if (_sound.Value != SoundStore.None)
             return $"Звук окончания хода: {_sound.Value}.";
         return "Звук выключен.";
     }
@@ -133,7 +133,7 @@ public partial class SettingsWindow : Window
     {
         if (SoundStore.IsFile(_sound.Approval))
             return $"Звук окна подтверждения: файл {Path.GetFileName(_sound.Approval)}.";
-        if (_sound.Approval != "нет")
+        if (_sound.Approval != SoundStore.None)
             return $"Звук окна подтверждения: {_sound.Approval}.";
         return "Звук выключен.";
     }
