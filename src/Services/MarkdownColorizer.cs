@@ -103,17 +103,17 @@ public sealed class MarkdownColorizer : DocumentColorizingTransformer
         // This also matches the bracket part of each image and repaints it in the same colours.
         foreach (Match m in Link.Matches(text))
             PaintLink(start, m);
-      foreach (Match m in WikiLink.Matches(text))
-      {
-          Paint(start, m.Index, m.Length, "MdMarker");
-          Paint(start, m.Groups[1].Index, m.Groups[1].Length, "MdLink");
-      }
+        foreach (Match m in WikiLink.Matches(text))
+        {
+            Paint(start, m.Index, m.Length, "MdMarker");
+            Paint(start, m.Groups[1].Index, m.Groups[1].Length, "MdLink");
+        }
 
-      // <url> автоссылка.
-      foreach (Match m in Url.Matches(text))
-      {
-          Paint(start, m.Groups[1].Index, m.Groups[1].Length, "MdLink");
-      }
+        // <url> автоссылка.
+        foreach (Match m in Url.Matches(text))
+        {
+            Paint(start, m.Groups[1].Index, m.Groups[1].Length, "MdLink");
+        }
 
         // Двойные раньше одинарных.
         foreach (Match m in Bold.Matches(text))
@@ -224,11 +224,7 @@ public sealed class MarkdownColorizer : DocumentColorizingTransformer
 
         var begin = lineStart + from;
         // ChangeLinePart takes document offsets, hence line start plus column.
-        ChangeLinePart(begin, begin + length, element =>
-        {
-            var properties = element.TextRunProperties;
-            properties?.SetForegroundBrush(brush);
-        });
+        ChangeLinePart(begin, begin + length, element => element.TextRunProperties?.SetForegroundBrush(brush));
     }
 
     private Brush? Brush(string key)

@@ -21,7 +21,7 @@ public partial class SessionGroupHeader : UserControl
     private const string GroupDragFormat = "Orchestratus.SessionGroup";
 
     /// <summary>
-    /// Carries a session TabName toward a header's Drop, which hands it to SessionDropped.
+    /// Carries a session id toward a header's Drop, which hands it to SessionDropped.
     /// The outline while such a drag hovers is the drop highlight.
     /// </summary>
     public const string SessionDragFormat = "Orchestratus.Session";
@@ -71,7 +71,7 @@ public partial class SessionGroupHeader : UserControl
     /// <summary> (dragged groupId, target groupId, insertBelow). </summary>
     public event Action<string, string, bool>? MoveRequested;
 
-    /// <summary> (dragged session TabName, target groupId). </summary>
+    /// <summary> (dragged session id, target groupId). </summary>
     public event Action<string, string>? SessionDropped;
 
     /// <summary> (groupId). </summary>
@@ -495,11 +495,11 @@ public partial class SessionGroupHeader : UserControl
         if (e.Data.GetDataPresent(SessionDragFormat))
         {
             if (Item is { IsHeader: true, IsFavoritesGroup: false } targetItem
-                && e.Data.GetData(SessionDragFormat) is string tabName
-                && !string.IsNullOrEmpty(tabName))
+                && e.Data.GetData(SessionDragFormat) is string sessionId
+                && !string.IsNullOrEmpty(sessionId))
             {
                 e.Handled = true;
-                SessionDropped?.Invoke(tabName, targetItem.GroupId);
+                SessionDropped?.Invoke(sessionId, targetItem.GroupId);
             }
             return;
         }

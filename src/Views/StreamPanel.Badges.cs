@@ -27,10 +27,10 @@ public partial class StreamPanel : UserControl
 
     private DispatcherTimer CreateNoticeTimer()
     {
-        var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
         // The timer stops itself, so each notice hides once.
-        t.Tick += (_, _) => { t.Stop(); NoticePanel.Visibility = Visibility.Collapsed; };
-        return t;
+        timer.Tick += (_, _) => { timer.Stop(); NoticePanel.Visibility = Visibility.Collapsed; };
+        return timer;
     }
 
     public event EventHandler<string>? StopRequested;
@@ -201,16 +201,16 @@ public partial class StreamPanel : UserControl
         if (!editor) return null;
         var patch = item.Tool == "apply_patch";
         var siblings = new List<string>();
-        foreach (var e in TurnEvents(item))
+        foreach (var ev in TurnEvents(item))
         {
-            if (!e.IsTool || e.CallId.Length == 0) continue;
-            if (e.Tool is not ("editor" or "apply_patch")) continue;
-            // This parses as (e.Tool == "apply_patch") != patch, so only calls of the clicked
+            if (!ev.IsTool || ev.CallId.Length == 0) continue;
+            if (ev.Tool is not ("editor" or "apply_patch")) continue;
+            // This parses as (ev.Tool == "apply_patch") != patch, so only calls of the clicked
             // badge's own family pass.
-            if (e.Tool == "apply_patch" != patch) continue;
-            if (!string.Equals(e.Path, item.Path, StringComparison.OrdinalIgnoreCase)) continue;
+            if (ev.Tool == "apply_patch" != patch) continue;
+            if (!string.Equals(ev.Path, item.Path, StringComparison.OrdinalIgnoreCase)) continue;
             // Ids are deduplicated while stream order is kept.
-            if (!siblings.Contains(e.CallId)) siblings.Add(e.CallId);
+            if (!siblings.Contains(ev.CallId)) siblings.Add(ev.CallId);
         }
         // The clicked call is always included, appended last only when the turn scan did not find
         // it.
@@ -252,25 +252,25 @@ public partial class StreamPanel : UserControl
         var later = new List<string>();
         for (int k = index + 1; k < events.Count; k++)
         {
-            var e = events[k];
-            if (!e.IsTool || e.CallId.Length == 0) continue;
-            if (e.Tool is not ("editor" or "apply_patch")) continue;
-            if (e.Tool == "apply_patch" != patch) continue;
-            if (!string.Equals(e.Path, item.Path, StringComparison.OrdinalIgnoreCase)) continue;
-            if (!later.Contains(e.CallId)) later.Add(e.CallId);
+            var ev = events[k];
+            if (!ev.IsTool || ev.CallId.Length == 0) continue;
+            if (ev.Tool is not ("editor" or "apply_patch")) continue;
+            if (ev.Tool == "apply_patch" != patch) continue;
+            if (!string.Equals(ev.Path, item.Path, StringComparison.OrdinalIgnoreCase)) continue;
+            if (!later.Contains(ev.CallId)) later.Add(ev.CallId);
         }
         return later;
     }
 
     private async Task<ToolCall?> LoadCallAsync(string sessionId, string callId, CancellationToken ct)
     {
-        foreach (var e in _events ?? Array.Empty<StreamEvent>())
+        foreach (var ev in _events ?? Array.Empty<StreamEvent>())
         {
-            if (!e.IsTool || !string.Equals(e.CallId, callId, StringComparison.Ordinal)) continue;
+            if (!ev.IsTool || !string.Equals(ev.CallId, callId, StringComparison.Ordinal)) continue;
             // Only the first event with this call id is considered. Without Input it stops looking
             // and falls through to CallLoader, which gives null when unset.
-            if (e.Input.ValueKind == System.Text.Json.JsonValueKind.Undefined) break;
-            return new ToolCall { CallId = e.CallId, Tool = e.Tool, Path = e.Path, Input = e.Input, Result = e.Result };
+            if (ev.Input.ValueKind == System.Text.Json.JsonValueKind.Undefined) break;
+            return new ToolCall { CallId = ev.CallId, Tool = ev.Tool, Path = ev.Path, Input = ev.Input, Result = ev.Result };
         }
         return CallLoader == null ? null : await CallLoader(sessionId, callId, ct);
     }

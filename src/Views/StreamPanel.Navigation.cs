@@ -201,7 +201,7 @@ public partial class StreamPanel
     private void FileTab_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement b || b.DataContext is not FileTabItem item) return;
-        FileTab? tab = _fileTabs.FirstOrDefault(itm => itm.Item == item);
+        FileTab? tab = _fileTabs.FirstOrDefault(open => open.Item == item);
         if (tab != null) ActivateFileTab(tab);
     }
 
@@ -214,7 +214,7 @@ public partial class StreamPanel
     private void FileTabClose_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not FrameworkElement b || b.DataContext is not FileTabItem item) return;
-        FileTab? tab = _fileTabs.FirstOrDefault(itm => itm.Item == item);
+        FileTab? tab = _fileTabs.FirstOrDefault(open => open.Item == item);
         if (tab == null) return;
         // This is captured before removal, which would lose it.
         bool wasActive = !_streamTab && tab.Item.IsActive;
@@ -435,11 +435,11 @@ public partial class StreamPanel
         // is over 120 ms old, so a stale target is not extended.
         if (!_scrollRunning || (DateTime.UtcNow - _lastScrollFrame).TotalMilliseconds > 120) _scrollTarget = _viewer.VerticalOffset;
         DateTime now = DateTime.UtcNow;
-        bool hard = (now - _lastWheelMoment).TotalMilliseconds <= 120;
+        bool burst = (now - _lastWheelMoment).TotalMilliseconds <= 120;
         _lastWheelMoment = now;
         // Each 120-delta notch is 34 px, and notches within 120 ms of each other count triple.
         // Delta -120 moves down 34 px, or 102 px when fast.
-        double multiplier = 34d * (hard ? 3 : 1);
+        double multiplier = 34d * (burst ? 3 : 1);
         _scrollTarget = Math.Clamp(_scrollTarget - e.Delta / 120d * multiplier, 0, _viewer.ScrollableHeight);
         StartScroll();
         e.Handled = true;
@@ -556,8 +556,8 @@ public partial class StreamPanel
                 // Speed grows with hold time and is capped at 8x. After 400 ms a step is 80 px,
                 // and from 2800 ms on it is 320 px.
                 double multiplier = Math.Min(8d, 1 + heldFor / 400);
-                double per = 40 * multiplier * (e.Key == Key.Up ? -1 : 1);
-                ScrollBy(per);
+                double step = 40 * multiplier * (e.Key == Key.Up ? -1 : 1);
+                ScrollBy(step);
                 e.Handled = true;
                 break;
             case Key.PageUp or Key.PageDown:
@@ -609,16 +609,16 @@ public partial class StreamPanel
         {
             // Right by word skips the rest of the word, then the whitespace, landing at the next
             // word's start. In "ab cd", index 0 gives 3.
-            int itm = index;
-            while (itm < text.Length && !char.IsWhiteSpace(text[itm])) itm++;
-            while (itm < text.Length && char.IsWhiteSpace(text[itm])) itm++;
-            return itm;
+            int next = index;
+            while (next < text.Length && !char.IsWhiteSpace(text[next])) next++;
+            while (next < text.Length && char.IsWhiteSpace(text[next])) next++;
+            return next;
         }
         // Left by word skips whitespace, then the word, landing at the word's start. In "ab cd",
         // index 5 gives 3.
-        int itt = index;
-        while (itt > 0 && char.IsWhiteSpace(text[itt - 1])) itt--;
-        while (itt > 0 && !char.IsWhiteSpace(text[itt - 1])) itt--;
-        return itt;
+        int previous = index;
+        while (previous > 0 && char.IsWhiteSpace(text[previous - 1])) previous--;
+        while (previous > 0 && !char.IsWhiteSpace(text[previous - 1])) previous--;
+        return previous;
     }
 }

@@ -215,9 +215,9 @@ public partial class StreamPanel : UserControl
     private void UpdateJumpButton()
     {
         if (_viewer == null) { JumpButton.Visibility = Visibility.Collapsed; return; }
-        var far = _viewer.ScrollableHeight - _viewer.VerticalOffset;
+        var below = _viewer.ScrollableHeight - _viewer.VerticalOffset;
         // The arrow shows only when more than 200 units remain below.
-        JumpButton.Visibility = far > 200.0 ? Visibility.Visible : Visibility.Collapsed;
+        JumpButton.Visibility = below > 200.0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ internal static class TextMarks
                 // closed.
                 if (rect.IsEmpty)
                 {
-                    flushRun();            // границы восстановятся на следующей строке
+                    FlushRun();            // границы восстановятся на следующей строке
                     continue;
                 }
                 Rect next = box.GetRectFromCharacterIndex(i, true);
@@ -64,16 +64,16 @@ internal static class TextMarks
                 }
                 else
                 {
-                    flushRun();
+                    FlushRun();
                     runLeft = rect.Left;
                     runRight = wrapEnd;
                     runTop = rect.Top;
                     runHeight = rect.Height;
                 }
             }
-            flushRun();
+            FlushRun();
 
-            void flushRun()
+            void FlushRun()
             {
                 if (double.IsNaN(runLeft) || runRight - runLeft <= 0)
                 {
