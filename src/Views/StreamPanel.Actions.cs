@@ -15,8 +15,8 @@ public partial class StreamPanel {
 		// An editor group with a path offers just that path. Other groups use paths read from
 		// their calls.
 		var paths = group.IsEditor && group.HasPath ? (IReadOnlyList<string>)new[] { group.Path } : ReadPaths(group.Calls);
-		if (menu.Items.OfType<MenuItem>().FirstOrDefault(entry => entry.Tag as string == "edit") is { } copy) {
-			FillEditMenu(copy, paths);
+		if (menu.Items.OfType<MenuItem>().FirstOrDefault(entry => entry.Tag as string == "edit") is { } edit) {
+			FillEditMenu(edit, paths);
 		}
 		var editOnly = group.IsEditor ? Visibility.Visible : Visibility.Collapsed;
 		foreach (var entry in menu.Items.OfType<MenuItem>().Where(entry => entry.Tag as string == "edit-only")) {

@@ -82,13 +82,13 @@ public partial class StreamPanel : UserControl
         foreach (UIElement child in _items.Children)
         {
             if (child is not FrameworkElement element) continue;
-            if (element.DataContext is not StreamBlock) continue;
+            if (element.DataContext is not StreamBlock block) continue;
             var top = element.TranslatePoint(new Point(0, 0), _viewer).Y;
             // Blocks ending above the viewport are skipped; 0.5 absorbs sub-pixel rounding.
             if (top + element.ActualHeight < 0.5) continue;
             // Children are in feed order, so the first one below the viewport ends the search.
             if (top > _viewer.ViewportHeight) break;
-            return ((element.DataContext as StreamBlock)!.Key, top);
+            return (block.Key, top);
         }
         return null;
     }
@@ -252,41 +252,41 @@ public partial class StreamPanel : UserControl
         if (chunks.Count == 0) return;
         // When _events is not a List, nothing can be updated in place and every chunk is held for
         // the next build.
-        var unsaved = _events as List<StreamEvent>;
-        var moved = false;
+        var events = _events as List<StreamEvent>;
+        var grew = false;
         foreach (var chunk in chunks)
         {
-            if (unsaved == null || !_eventIndex.TryGetValue(chunk.Id, out var unsavedAt)
-                || unsavedAt < 0 || unsavedAt >= unsaved.Count)
+            if (events == null || !_eventIndex.TryGetValue(chunk.Id, out var index)
+                || index < 0 || index >= events.Count)
             {
                 // Text of chunks for unknown events is concatenated, and the latest timestamp is
                 // kept.
-                _grownPending[chunk.Id] = ((_grownPending.TryGetValue(chunk.Id, out var grownCarried) ? grownCarried.Item1 : "") + chunk.Text, chunk.Ts);
+                _grownPending[chunk.Id] = ((_grownPending.TryGetValue(chunk.Id, out var pending) ? pending.Text : "") + chunk.Text, chunk.Ts);
                 continue;
             }
-            var current = unsaved[unsavedAt];
+            var current = events[index];
             // Thinking events are extended in place. The event object stays the same, so the
             // blocks need no new message.
             if (current.IsThinking)
             {
                 current.AppendHint(chunk.Text);
-                moved = true;
+                grew = true;
                 continue;
             }
             // Other events are replaced by a grown copy. Every block referring to the same
             // StableId must be pointed at the copy or it keeps the old text.
             var grown = current.Grown(current.Text + chunk.Text, chunk.Ts);
-            unsaved[unsavedAt] = grown;
-            moved = true;
+            events[index] = grown;
+            grew = true;
             // Блоки с тем же событием получают выросший текст.
-            foreach (var branch in _all)
+            foreach (var block in _all)
             {
-                var part = branch.Message;
-                if (part != null && string.Equals(part.StableId, grown.StableId, StringComparison.Ordinal))
-                    branch.Message = grown;
+                var message = block.Message;
+                if (message != null && string.Equals(message.StableId, grown.StableId, StringComparison.Ordinal))
+                    block.Message = grown;
             }
         }
-        if (!moved) return;
+        if (!grew) return;
         // Follows the tail only if the reader was at the bottom before the grown text was laid
         // out.
         if (IsAtBottom())
@@ -305,8 +305,8 @@ public partial class StreamPanel : UserControl
             var at = events.FindIndex(item => string.Equals(item.Id, pair.Key, StringComparison.Ordinal));
             if (at >= 0)
             {
-                if (events[at].IsThinking) events[at].AppendHint(pair.Value.Item1);
-                else events[at] = events[at].Grown(events[at].Text + pair.Value.Item1, pair.Value.Item2);
+                if (events[at].IsThinking) events[at].AppendHint(pair.Value.Text);
+                else events[at] = events[at].Grown(events[at].Text + pair.Value.Text, pair.Value.Ts);
             }
         }
         // Chunks whose event is not in this list are discarded too, not kept for later.

@@ -68,7 +68,7 @@ public partial class StreamPanel : UserControl
 
     private readonly Dictionary<string, long> _flashedStamps = new(StringComparer.Ordinal);
 
-    private readonly Dictionary<string, (string Tone, long? Due)> _grownPending = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (string Text, long? Ts)> _grownPending = new(StringComparer.Ordinal);
 
     private long _flashSeq;
 
